@@ -1,0 +1,970 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Data.SqlTypes;
+using Microsoft.SqlServer.Server;
+
+
+public partial class UserDefinedFunctions
+{
+
+    /// <summary>
+    /// Returns the largest value of the column over the closed window [theTime - N minutes,
+    /// theTime]. A licence failure throws and is not caught; any later failure, including a NULL
+    /// from MAX on an empty window, falls into the catch and comes back as SQL NULL.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble MaxLastMin(string tableName,  string varName, long N, string TimeFieldName, System.DateTime theTime)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString)==false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+        
+
+        SqlDouble retVal = 0;
+
+        // This copies only the ticks, so the Kind of theTime is dropped and the window is taken
+        // from the wall-clock value as given.
+        var myTime = new System.DateTime(theTime.Ticks);
+
+        var startTime = new System.DateTime();
+        // A negative N moves the start after theTime, which leaves the window empty.
+        startTime = myTime.AddMinutes(0-N);
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select Max(" + QuoteIdentifier(varName) +")  from " + ResolveTableName(conn, tableName);
+
+
+                // The bounds are written into the text as year/month/day h:m:s.mmm with no zero
+                // padding except milliseconds. For example 2:05:07.040 on the 3rd of March is
+                // written as 2/3 ... 2:5:7.040 in that order. How SQL Server reads the literal
+                // depends on the session's date format.
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
+                    " " + startTime.Hour.ToString() + ":" + startTime.Minute.ToString() + ":" + startTime.Second.ToString() + "." + startTime.Millisecond.ToString("000") +
+                    "' ";
+
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + myTime.Year.ToString() + "/" + myTime.Month.ToString() + "/" + myTime.Day.ToString() +
+                    " " + myTime.Hour.ToString() + ":" + myTime.Minute.ToString() + ":" + myTime.Second.ToString() +"." + myTime.Millisecond.ToString("000") + "' ";
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                // An aggregate without GROUP BY always returns one row, so HasRows is true even
+                // for an empty window. GetDouble then throws on the NULL, and the catch returns
+                // SQL NULL. The else branch is never taken.
+                if (sqlReader.HasRows)
+                {
+                    sqlReader.Read();
+                    retVal = sqlReader.GetDouble(0);
+                }
+                else
+                {
+                    retVal = 0;
+                }
+            }
+
+            return retVal;
+        }
+        catch (Exception)
+        {
+            return SqlDouble.Null;
+        }
+       
+    }
+
+    /// <summary>
+    /// Returns the least-squares slope of the column against row position 1..n, not against the
+    /// time field. It uses slope = (n·Σ(i·y) − Σi·Σy) / (n·Σi² − (Σi)²). For example, y = 2, 4, 6
+    /// gives Σi=6, Σi²=14, Σiy=28, Σy=12, so the slope is (84−72)/(42−36) = 2.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble SlopVarLastMin(string tableName, string varName, long N, string TimeFieldName, System.DateTime theTime)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+        SqlDouble retVal = 0;
+
+        SqlDouble a = 0;
+        SqlDouble c = 0;
+        SqlDouble d = 0;
+        SqlDouble e = 0;
+        SqlDouble f = 0;
+        int ctr = 0;
+   
+        var myTime = new System.DateTime(theTime.Ticks);
+
+        var startTime = new System.DateTime();
+        startTime = myTime.AddMinutes(0 - N);
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+
+                conn.Open();
+
+                SQLsimple = "";
+                // There is no ORDER BY, so the positions 1..n follow whatever order the server
+                // returns the rows in. The time field is selected but never read.
+                SQLsimple = "Select "+ QuoteIdentifier(varName)+ "," +QuoteIdentifier(TimeFieldName)+ "  from "+ ResolveTableName(conn, tableName);
+
+
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
+                    " " + startTime.Hour.ToString() + ":" + startTime.Minute.ToString() + ":" + startTime.Second.ToString() + "." + startTime.Millisecond.ToString("000") +
+                    "' ";
+
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + myTime.Year.ToString() + "/" + myTime.Month.ToString() + "/" + myTime.Day.ToString() +
+                    " " + myTime.Hour.ToString() + ":" + myTime.Minute.ToString() + ":" + myTime.Second.ToString() + "." + myTime.Millisecond.ToString("000") + "' ";
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    while (sqlReader.Read())
+                    {
+
+                        // ctr is the position of this row, and a, e, f and c accumulate Σ(i·y),
+                        // Σi², Σi and Σy.
+                        ctr = ctr + 1;
+
+                        a = a + ctr * sqlReader.GetDouble(0);
+                        
+                        e = e + ctr * ctr;
+                        f = f + ctr;
+                        c = c + sqlReader.GetDouble(0);
+
+                    }
+
+                    d = f * c;
+
+                    if (ctr > 0)
+                    {
+                        // With a single row the denominator is 1·1 − 1 = 0. A SqlDouble division
+                        // by zero throws, so the catch returns SQL NULL. Any NULL value in the
+                        // column also throws in GetDouble.
+                        retVal = (ctr * a - d) / (ctr * e - f * f);
+
+                    }
+
+
+                   
+                }
+                else
+                {
+                    retVal = 0;
+                }
+            }
+
+            return retVal;
+        }
+        catch 
+         {
+            return SqlDouble.Null;
+        }
+    }
+
+
+    /// <summary>
+    /// Fits y = b0 + b1·x over rows whose id lies in [Id − N, Id], which can hold up to N+1 rows.
+    /// It returns the estimate at xVal.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble LinearRegXYLastN(string tableName, string varNameX, string varNameY,  int N, string IdFieldName, SqlDouble Id, SqlDouble xVal)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+        SqlDouble b1 = 0;
+        SqlDouble b0 = 0;
+        SqlDouble yEst = 0;
+        SqlDouble sumXY = 0;
+        SqlDouble sumSquareX = 0;
+        SqlDouble sumXSumY = 0;
+        SqlDouble sumX = 0;
+        SqlDouble sumY = 0;
+        int ctr = 0;
+
+        string SQLsimple;
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select " + QuoteIdentifier(varNameX) + "," + QuoteIdentifier(varNameY) + " from " + ResolveTableName(conn, tableName);
+
+                // The SqlDouble values are turned into text by ToString, so the id bounds go into
+                // the query as numbers written in the current culture's format.
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - N) + ")";
+              
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(IdFieldName) + "<=(" + Id + ")";
+
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    while (sqlReader.Read())
+                    {
+
+                        ctr = ctr + 1;
+
+                        sumXY = sumXY + (sqlReader.GetDouble(0) * sqlReader.GetDouble(1));
+
+                        sumSquareX = sumSquareX + (sqlReader.GetDouble(0) * sqlReader.GetDouble(0));
+                        sumX = sumX + (sqlReader.GetDouble(0) );
+                        sumY = sumY + (sqlReader.GetDouble(1) );
+
+                    }
+
+                    sumXSumY = sumX * sumY;
+
+                    if (ctr > 0)
+                    {
+
+                        // All x values equal makes the denominator zero and the division throws,
+                        // so the catch returns SQL NULL. The same happens for a single row. For
+                        // example, points (1,1), (2,3) and (3,5) give b1 = (3·22 − 6·9)/(3·14 −
+                        // 36) = 2.
+                        b1 = (ctr * sumXY - sumXSumY) / (ctr * sumSquareX - sumX * sumX);
+                        
+                    }
+
+                    // This runs even when ctr is 0. That cannot happen here, because HasRows was
+                    // true and each row is counted.
+                    b0 = 0 + ((sumY - b1 * sumX) / (ctr));
+
+                    yEst = b0 + b1 * xVal;
+                }
+                else
+                {
+                    yEst = 0;
+                }
+            }
+
+            return yEst ;
+        }
+        catch (Exception)
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+
+
+
+    /// <summary>
+    /// Sums the column over rows whose id lies in the inclusive range [Id − N, Id]. An empty range
+    /// makes SUM return NULL, GetDouble throws on it, and the result is SQL NULL.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble SumLastN(string tableName,  string varName, int N, string IdFieldName, SqlDouble Id)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+
+        SqlDouble retVal = 0;
+
+
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select sum(" + QuoteIdentifier(varName) + ")  from " + ResolveTableName(conn, tableName);
+
+
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - N)  + ")" ;
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(IdFieldName) + "<=(" + Id  + ")";
+
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    sqlReader.Read();
+                    retVal = sqlReader.GetDouble(0);
+                }
+                else
+                {
+                    retVal =  SqlDouble.Null;
+                }
+            }
+
+            return retVal;
+
+        }
+        catch 
+         {
+            return SqlDouble.Null;
+        }
+    }
+
+
+
+
+    /// <summary>
+    /// Takes the sample standard deviation over ids in [Id − fromN, Id − toN]. fromN must be ≥ toN,
+    /// otherwise the range is empty. With one row STDEV is NULL, and the result becomes SQL NULL.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble StdevLagN(string tableName, string varName, int fromN, int toN, string IdFieldName, SqlDouble Id)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+
+        SqlDouble retVal = 0;
+
+
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select stdev(" + QuoteIdentifier(varName) + ")  from " + ResolveTableName(conn, tableName);
+
+
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - fromN) + ")";
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(IdFieldName) + "<=(" + (Id - toN) + ")";
+
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    sqlReader.Read();
+                    retVal = sqlReader.GetDouble(0);
+                }
+                else
+                {
+                    retVal = SqlDouble.Null;
+                }
+            }
+
+            return retVal;
+
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    /// <summary>
+    /// This is the same positional slope as SlopVarLastMin, over ids in [Id − fromN, Id − toN].
+    /// Here d holds Σi², e holds Σi and f holds Σi·Σy. There is no ORDER BY, so position follows
+    /// the order the rows are returned in.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble SlopVarLagN(string tableName,string varName, int fromN, int toN, string IdFieldName, SqlDouble Id)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+        SqlDouble retVal = 0;
+
+        SqlDouble a = 0;
+        SqlDouble c = 0;
+
+        SqlDouble d = 0;
+        SqlDouble e = 0;
+        SqlDouble f = 0;
+        int ctr = 0;
+
+
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select " + QuoteIdentifier(varName) + " from " + ResolveTableName(conn, tableName);
+
+
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - fromN) + ")";
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(IdFieldName) + "<=(" + (Id - toN) + ")";
+
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    while (sqlReader.Read())
+                    {
+                        ctr = ctr + 1;
+
+                        a = a + ctr * sqlReader.GetDouble(0);
+                      
+                        d = d + ctr * ctr;
+                        e = e + ctr;
+                        c = c + sqlReader.GetDouble(0);
+
+                    }
+
+                    f = e * c;
+
+                    if (ctr > 0)
+                    {
+                        retVal = (ctr * a - f) / (ctr * d - e * e);
+
+                    }
+
+
+
+                }
+                else
+                {
+                    retVal = 0;
+                }
+            }
+
+            return retVal;
+
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+
+
+    }
+
+
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble SumLagN(string tableName, string varName, int fromN, int toN, string IdFieldName, SqlDouble Id)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+
+        SqlDouble retVal = 0;
+
+
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select sum(" + QuoteIdentifier(varName) + ")  from " + ResolveTableName(conn, tableName);
+
+
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - fromN) + ")";
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(IdFieldName) + "<=(" + (Id - toN) + ")";
+
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    sqlReader.Read();
+                    retVal = sqlReader.GetDouble(0);
+                }
+                else
+                {
+                    retVal = SqlDouble.Null;
+                }
+            }
+
+            return retVal;
+
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    /// <summary>
+    /// Fits the regression over every row of the table. A NULL in either column throws in
+    /// GetDouble, and the function returns SQL NULL.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble LinearRegXY(string tableName,  string varNameX, string varNameY, SqlDouble xVal)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+        SqlDouble b1 =0;
+        SqlDouble b0 = 0;
+        SqlDouble yEst=0;
+        SqlDouble sumXY=0;
+        SqlDouble sumSquareX=0;
+        SqlDouble sumXSumY=0;
+        SqlDouble sumX=0;
+        SqlDouble sumY=0;
+        int ctr =0;
+
+        string SQLsimple;
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select "+ QuoteIdentifier(varNameX) +"," +QuoteIdentifier(varNameY)+ " from "+ ResolveTableName(conn, tableName);
+
+
+               
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    while (sqlReader.Read())
+                    {
+
+                        ctr = ctr + 1;
+
+                        sumXY = sumXY + (sqlReader.GetDouble(0) * sqlReader.GetDouble(1));
+
+                        sumSquareX = sumSquareX + (sqlReader.GetDouble(0) * sqlReader.GetDouble(0));
+                        sumX = sumX + (sqlReader.GetDouble(0) );
+                        sumY = sumY + (sqlReader.GetDouble(1) );
+
+                    }
+
+                    sumXSumY = sumX * sumY;
+
+                    if (ctr > 0)
+                    {
+
+                        b1 = (ctr * sumXY - sumXSumY) / (ctr * sumSquareX - sumX * sumX);
+                        
+                    }
+
+                    b0 = ((sumY - b1 * sumX) / (ctr));
+
+                     yEst = b0 + b1 * xVal;
+
+                }
+                else
+                {
+                    yEst = 0;
+
+                }
+            }
+
+            return yEst;
+        }
+        catch (Exception)
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+
+
+
+    /// <summary>
+    /// Returns the population variance over [theTime − fromMinutesAgo, theTime − toMinutesAgo]. The
+    /// names are swapped: endTime is the lower bound and startTime the upper. fromMinutesAgo must
+    /// be ≥ toMinutesAgo. For example, 60 and 10 cover from one hour ago to ten minutes ago.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble VarPTimeWindow(string tableName, string varName,  long fromMinutesAgo, long toMinutesAgo, string TimeFieldName, System.DateTime theTime)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+
+        SqlDouble retVal = 0;
+
+        var myTime = new System.DateTime(theTime.Ticks);
+
+        var startTime = new System.DateTime();
+        var endTime = new System.DateTime();
+        startTime = myTime.AddMinutes(0 - toMinutesAgo);
+        endTime = myTime.AddMinutes(0 - fromMinutesAgo);
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select varP(" + QuoteIdentifier(varName) +")  from " + ResolveTableName(conn, tableName);
+
+
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + endTime.Year.ToString() + "/" + endTime.Month.ToString() + "/" + endTime.Day.ToString() +
+                    " " + endTime.Hour.ToString() + ":" + endTime.Minute.ToString() + ":" + endTime.Second.ToString() + "." + endTime.Millisecond.ToString("000") +
+                    "' ";
+
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
+                    " " + startTime.Hour.ToString() + ":" + startTime.Minute.ToString() + ":" + startTime.Second.ToString() + "." + startTime.Millisecond.ToString("000") + "' ";
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    sqlReader.Read();
+                    retVal = sqlReader.GetDouble(0);
+                }
+                else
+                {
+                    retVal = SqlDouble.Null;
+                }
+            }
+
+            return retVal;
+
+        }
+        catch 
+         {
+            return SqlDouble.Null;
+        }
+    }
+
+
+
+    /// <summary>
+    /// Sums the column over [theTime − N minutes, theTime], with both ends included.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble SumLastMin(string tableName, string varName,  long N, string TimeFieldName, System.DateTime theTime)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+
+        SqlDouble retVal = 0;
+
+        var myTime = new System.DateTime(theTime.Ticks);
+
+        var startTime = new System.DateTime();
+        startTime = myTime.AddMinutes(0 - N);
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select sum(" + QuoteIdentifier(varName) +")  from " + ResolveTableName(conn, tableName);
+
+
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
+                    " " + startTime.Hour.ToString() + ":" + startTime.Minute.ToString() + ":" + startTime.Second.ToString() + "." + startTime.Millisecond.ToString("000") +
+                    "' ";
+
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + myTime.Year.ToString() + "/" + myTime.Month.ToString() + "/" + myTime.Day.ToString() +
+                    " " + myTime.Hour.ToString() + ":" + myTime.Minute.ToString() + ":" + myTime.Second.ToString() + "." + myTime.Millisecond.ToString("000") + "' ";
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    sqlReader.Read();
+                    retVal = sqlReader.GetDouble(0);
+                }
+                else
+                {
+                    retVal =SqlDouble.Null;
+                }
+            }
+
+            return retVal;
+
+        }
+        catch 
+         {
+            return SqlDouble.Null;
+        }
+    }
+
+    /// <summary>
+    /// This is the positional slope over ids in [Id − N, Id], computed with the same formula and
+    /// accumulators as SlopVarLagN.
+    /// </summary>
+    [SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble SlopVarLastN(string tableName,  string varName, int N, string IdFieldName, SqlDouble Id)
+    {
+
+        // checks if the license permits use of current table
+
+        string errorString = "";
+        if (CheckLicens(tableName, ref errorString) == false)
+        {
+
+            throw new System.ArgumentException(errorString);
+
+        }
+
+        SqlDouble retVal = 0;
+
+        SqlDouble a = 0;
+        SqlDouble c = 0;
+        SqlDouble d = 0;
+        SqlDouble e = 0;
+        SqlDouble f = 0;
+        int ctr = 0;
+
+
+
+
+        string SQLsimple;
+
+
+        try
+        {
+            using (SqlConnection conn = new SqlConnection("Context connection=true;"))
+            {
+
+                conn.Open();
+
+                SQLsimple = "";
+                SQLsimple = "Select " + QuoteIdentifier(varName) + " from " + ResolveTableName(conn, tableName);
+
+
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - N) + ")";
+
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(IdFieldName) + "<=(" + Id + ")";
+
+
+
+                SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                SqlDataReader sqlReader = cmd.ExecuteReader();
+
+                if (sqlReader.HasRows)
+                {
+                    while (sqlReader.Read())
+                    {
+
+                        ctr = ctr + 1;
+
+                        a = a + ctr * sqlReader.GetDouble(0);
+                        
+                        d = d + ctr * ctr;
+                        e = e + ctr;
+                        c = c + sqlReader.GetDouble(0);
+
+                    }
+
+                    f = e * c;
+
+                    if (ctr > 0)
+                    {
+                        retVal = (ctr * a - f) / (ctr * d - e * e);
+
+                    }
+
+
+
+                }
+                else
+                {
+                    retVal = 0;
+                }
+            }
+
+            return retVal;
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    /// <summary>
+    /// Wraps the name in brackets and doubles any closing bracket, so "a]b" becomes "[a]]b]" and
+    /// cannot end the identifier early. A null name throws.
+    /// </summary>
+    private static string QuoteIdentifier(string name)
+    {
+        return "[" + name.Replace("]", "]]") + "]";
+    }
+
+    /// <summary>
+    /// Turns a one-, two- or three-part name into a fully quoted db.schema.object. The name is
+    /// passed as a parameter and never put into the SQL text. Without a database part, the current
+    /// database is used.
+    /// </summary>
+    private static string ResolveTableName(SqlConnection conn, string tableName)
+    {
+        using (SqlCommand cmd = new SqlCommand(
+            "DECLARE @db sysname, @id int; " +
+            "SET @db = ISNULL(PARSENAME(@name, 3), DB_NAME()); " +
+            "SET @id = OBJECT_ID(@name); " +
+            "SELECT QUOTENAME(@db) + '.' + QUOTENAME(OBJECT_SCHEMA_NAME(@id, DB_ID(@db))) + '.' + QUOTENAME(OBJECT_NAME(@id, DB_ID(@db)));", conn))
+        {
+            // 776 characters is the room for four sysname parts of 128 each, plus brackets and
+            // dots.
+            cmd.Parameters.Add("@name", SqlDbType.NVarChar, 776).Value = tableName;
+            object result = cmd.ExecuteScalar();
+            // OBJECT_ID gives NULL for an unknown or unreadable object. That makes the whole
+            // concatenation NULL, and it is reported here as an unknown table. The
+            // ArgumentException is raised inside the callers' try, so they return SQL NULL
+            // instead.
+            if (result == null || result == DBNull.Value)
+            {
+                throw new System.ArgumentException("Unknown table: " + tableName);
+            }
+            return (string)result;
+        }
+    }
+}

@@ -1,0 +1,521 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Data.SqlTypes;
+using Microsoft.SqlServer.Server;
+
+
+public partial class UserDefinedFunctions
+{
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble MinLagN(string tableName, string varName, int fromN, int toN, string IdFieldName, SqlDouble Id)
+    {
+        //MINLAGN returns the minimum value of lagged dataset.
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        SqlDouble _ret = 0.0;
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string varColumn = QuoteColumn(myConnection, tableName, varName);
+                string idColumn = QuoteColumn(myConnection, tableName, IdFieldName);
+                //execute SQL.
+                string s = "";
+                s = "Select Min(" + varColumn + ")  from " + tableName;
+                s += " where " + idColumn + ">=(" + (Id - fromN).ToString() + ")";
+                s += " and " + idColumn + "<=(" + (Id - toN).ToString() + ")";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        reader.Read();
+                        _ret = reader.GetDouble(0);
+                    }
+                    else
+                    {
+                        _ret = 0.0;
+                    }
+                }
+            }
+            return _ret;
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble CovLastMin(string tableName, string varNameX, string varNameY, long N, string TimeFieldName, DateTime theTime)
+    {
+        //COVLASTMIN returns the covariance of value X and Y in N minekd
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        SqlDouble _ret = 0.0;
+        SqlDouble xave = 0.0;
+        SqlDouble yave = 0.0;
+        SqlDouble cv = 0.0;
+        SqlInt16 ct = 0;
+        DateTime theTime1 = new DateTime(theTime.Ticks);
+        DateTime fromtime = new DateTime();
+        fromtime = theTime1.AddMinutes(-N);
+
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string xColumn = QuoteColumn(myConnection, tableName, varNameX);
+                string yColumn = QuoteColumn(myConnection, tableName, varNameY);
+                string timeColumn = QuoteColumn(myConnection, tableName, TimeFieldName);
+                //execute SQL for count X average.
+                string s = "";
+                s = "Select avg(" + xColumn + ")  from " + tableName;
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
+                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString() + "' ";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        reader.Read();
+                        xave = reader.GetDouble(0);
+                    }
+                    else
+                    {
+                        return 0.0;
+                    }
+                }
+                reader.Close();
+                //execute SQL for count Y avergge.
+                s = "Select avg(" + yColumn + ")  from " + tableName;
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
+                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString() + "' ";
+                myCommand = new SqlCommand(s, myConnection);
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        reader.Read();
+                        yave = reader.GetDouble(0);
+                    }
+                    else
+                    {
+                        return 0.0;
+                    }
+                }
+                reader.Close();
+                //execute SQL.
+                s = "Select " + xColumn + "," + yColumn + " from " + tableName;
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
+                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString() + "' ";
+                myCommand = new SqlCommand(s, myConnection);
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        while (reader.Read() == true)
+                        {
+                            ct += 1;
+                            cv += (reader.GetDouble(0) - xave) * (reader.GetDouble(1) - yave);
+                        }
+                    }
+                    else
+                    {
+                        return 0.0;
+                    }
+                }
+                _ret = cv / ct;
+            }
+            return _ret;
+        }
+        catch(System.Exception )
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble VarLastN(string tableName, string varName, int N, string IdFieldName, SqlDouble Id)
+    {
+        //VARLASTN returns the variance of lagged dataset. !!Warning!! Not id-contigous data is not correct.
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        SqlDouble _ret = 0.0;
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string varColumn = QuoteColumn(myConnection, tableName, varName);
+                string idColumn = QuoteColumn(myConnection, tableName, IdFieldName);
+                //execute SQL.
+                string s = "";
+                s = "Select Var(" + varColumn + ")  from " + tableName;
+                s += " where " + idColumn + ">=(" + (Id - N).ToString() + ")";
+                s += " and " + idColumn + "<=(" + (Id).ToString() + ")";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        reader.Read();
+                        _ret = reader.GetDouble(0);
+                    }
+                    else
+                    {
+                        return SqlDouble.Null;
+                    }
+                }
+            }
+            return _ret;
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble StdevTimeWindow(string tableName, string varName, long fromMinutesAgo, long toMinutesAgo, string TimeFieldName, DateTime theTime)
+    {
+        //STDEVTIMEWINDOW returns the standard deviation (standard devitation) of dataset by time-window.
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        SqlDouble _ret = 0.0;
+        DateTime theTime1 = new DateTime(theTime.Ticks);
+        DateTime totime = new DateTime();
+        DateTime fromtime = new DateTime();
+        totime = theTime1.AddMinutes(-toMinutesAgo);
+        fromtime = theTime1.AddMinutes(-fromMinutesAgo);
+
+
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string varColumn = QuoteColumn(myConnection, tableName, varName);
+                string timeColumn = QuoteColumn(myConnection, tableName, TimeFieldName);
+                //execute SQL.
+                string s = "";
+                s = "Select stdev(" + varColumn + ")  from " + tableName;
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
+                s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString() + "' ";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        reader.Read();
+                        _ret = reader.GetDouble(0);
+                    }
+                    else
+                    {
+                        return SqlDouble.Null;
+                    }
+                }
+            }
+            return _ret;
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble StdevPLastN(string tableName, string varName, int N, string IdFieldName, SqlDouble Id)
+    {
+        //STDVPLASTN returns standard deviation of lagged dataset by basing on population. !!Warning!! Not id-conitgous data is not correct.
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        SqlDouble _ret = 0.0;
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string varColumn = QuoteColumn(myConnection, tableName, varName);
+                string idColumn = QuoteColumn(myConnection, tableName, IdFieldName);
+                //execute SQL.
+                string s = "";
+                s = "Select Stdevp(" + varColumn + ")  from " + tableName;
+                s += " where " + idColumn + ">=(" + (Id - N).ToString() + ")";
+                s += " and " + idColumn + "<=(" + (Id).ToString() + ")";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        reader.Read();
+                        _ret = reader.GetDouble(0);
+                    }
+                    else
+                    {
+                        return SqlDouble.Null;
+                    }
+                }
+            }
+            return _ret;
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble SlopVarTimeWindow(string tableName, string varName, long fromMinutesAgo, long toMinutesAgo, string TimeFieldName, DateTime theTime)
+    {
+        //SLOPVARTIMEWINDOW returns the slope of variable by linear regressionby time-window.
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        SqlDouble _ret = 0.0; //slope
+        SqlDouble tmpA = 0.0; //temorary variable
+        SqlDouble tmpB = 0.0; //temorary variable
+        SqlDouble sigmaNumber = 0.0; //temorary variable
+        SqlDouble sigmaAve = 0.0; //temorary variable
+        SqlDouble sigmaXY = 0.0; //temorary variable
+        int counter = 0;
+        DateTime theTime1 = new DateTime(theTime.Ticks);
+        DateTime totime = new DateTime();
+        DateTime fromtime = new DateTime();
+        totime = theTime1.AddMinutes(-toMinutesAgo);
+        fromtime = theTime1.AddMinutes(-fromMinutesAgo);
+
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string varColumn = QuoteColumn(myConnection, tableName, varName);
+                string timeColumn = QuoteColumn(myConnection, tableName, TimeFieldName);
+                //execute SQL.
+                string s = "";
+                s = "Select " + varColumn + "," + timeColumn + " from " + tableName;
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
+                s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString() + "' ";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader(); //execute SQL
+                if (reader.HasRows == true)
+                {
+                    //loop for calculation.
+                    while (reader.Read() == true)
+                    {
+                        counter += 1;
+                        sigmaXY += counter * reader.GetDouble(0);
+                        sigmaNumber += counter * counter;
+                        sigmaAve += counter;
+                        tmpB += reader.GetDouble(0);
+                    }
+                    tmpA = (sigmaAve) * (tmpB);
+                    if (counter > 0)
+                        _ret = ((counter * sigmaXY) - tmpA) / ((counter * sigmaNumber) - (sigmaAve * sigmaAve));
+                }
+                else
+                {
+                    return 0.0;
+                }
+            }
+            return _ret;
+        }
+        catch
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlDouble LagVar(string tableName, string varName, int N, string IdFieldName, SqlDouble Id)
+    {
+        //LAGVAR returns the result of lag operator.
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        SqlDouble _ret = 0.0;
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string varColumn = QuoteColumn(myConnection, tableName, varName);
+                string idColumn = QuoteColumn(myConnection, tableName, IdFieldName);
+                //execute SQL.
+                string s = "";
+                s = "Select " + idColumn + "," + varColumn + " from " + "(select top ";
+                s += N.ToString() + " " + idColumn + "," + varColumn + "  From " + tableName + " where "; 
+                s += idColumn + "<" + Id.ToString() + " Order by " + idColumn + " desc ";
+                s += ")" + " x order by " + idColumn + " asc";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader();
+                if(reader.HasRows==true)
+                {
+                    reader.Read();
+                    if (Id - N < (int)reader.GetValue(0))
+                        //if X is under sampling, return Null.
+                        _ret = SqlDouble.Null;
+                    else
+                        _ret = (SqlDouble)reader.GetDouble(1);
+                }
+                else
+                {
+                    _ret = SqlDouble.Null;
+                }
+            }
+            return _ret;
+        }
+        catch (System.Exception )
+        {
+            return SqlDouble.Null;
+        }
+    }
+
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlInt32 CountTimeWindow(string tableName, long fromMinAgo, long toMinutesAgo, string TimeFieldName, DateTime theTime)
+    {
+        //COUNTWINDOW returns Count of dataset by time-window.
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        SqlInt32 _ret = 0;
+        DateTime theTime1 = new DateTime(theTime.Ticks);
+        DateTime fromTime = new DateTime();
+        DateTime toTime = new DateTime();
+        fromTime = theTime1.AddMinutes(-fromMinAgo);
+        toTime = theTime1.AddMinutes(-toMinutesAgo);
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string timeColumn = QuoteColumn(myConnection, tableName, TimeFieldName);
+                //execute SQL for count.
+                string s = "";
+                s = "Select Count(*)  from " + tableName;
+                s += " where " + timeColumn + ">='" + fromTime.Year.ToString() + "/" + fromTime.Month.ToString() + "/" + fromTime.Day.ToString() + " " + fromTime.Hour.ToString() + ":" + fromTime.Minute.ToString() + ":" + fromTime.Second.ToString() + "." + fromTime.Millisecond.ToString() + "' ";
+                s += " and " + timeColumn + "<='" + toTime.Year.ToString() + "/" + toTime.Month.ToString() + "/" + toTime.Day.ToString() + " " + toTime.Hour.ToString() + ":" + toTime.Minute.ToString() + ":" + toTime.Second.ToString() + "." + toTime.Millisecond.ToString() + "' ";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        reader.Read();
+                        _ret = (SqlInt32)reader.GetInt32(0);
+                    }
+                    else
+                    {
+                        _ret = 0;
+                    }
+                }
+            }
+            return _ret;
+        }
+        catch (System.Exception )
+        {
+            return SqlInt32.Null;
+        }
+    }
+
+    [Microsoft.SqlServer.Server.SqlFunction(DataAccess = DataAccessKind.Read)]
+    public static SqlInt32 CountLastMin(string tableName, long N, string TimeFieldName, DateTime theTime)
+    {
+        //COUNTLASTMIN returns Count of dataset by sorting DATETIME
+        string errMsg = "";
+        if (!CheckLicens(tableName, ref errMsg))
+        {
+            throw new System.ArgumentException(errMsg);
+        }
+        Int32 _ret = 0;
+        DateTime theTime1 = new DateTime(theTime.Ticks);
+        DateTime FromTime = new DateTime();
+        FromTime = theTime1.AddMinutes(-N);
+        try
+        {
+            using (SqlConnection myConnection = new SqlConnection("Context connection=true;"))
+            {
+                myConnection.Open();
+                string timeColumn = QuoteColumn(myConnection, tableName, TimeFieldName);
+                //execute SQL for count.
+                string s = "";
+                s = "Select Count(*) from " + tableName;
+                s += " where " + timeColumn + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString() + "' ";
+                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString() + "' ";
+                SqlCommand myCommand = new SqlCommand(s, myConnection);
+                SqlDataReader reader;
+                reader = myCommand.ExecuteReader();
+                {
+                    if (reader.HasRows == true)
+                    {
+                        reader.Read();
+                        if (reader.GetValue(0) != null)
+                        {
+                            errMsg = reader.GetValue(0).GetType().ToString();
+                            _ret = (int)reader.GetValue(0);
+                        }
+                        else
+                        {
+                            _ret = 0;
+                        }
+                    }
+                    else
+                    {
+                        _ret = 0;
+                    }
+                }
+            }
+            return _ret;
+        }
+        catch (System.Exception )
+        {
+            return SqlInt32.Null;
+        }
+    }
+
+    private static string QuoteColumn(SqlConnection connection, string tableName, string columnName)
+    {
+        SqlCommand command = new SqlCommand("Select COL_LENGTH(@tableName, @columnName)", connection);
+        command.Parameters.AddWithValue("@tableName", (object)tableName ?? DBNull.Value);
+        command.Parameters.AddWithValue("@columnName", (object)columnName ?? DBNull.Value);
+        object length = command.ExecuteScalar();
+        if (length == null || length is DBNull)
+        {
+            throw new System.ArgumentException("Column " + columnName + " was not found in " + tableName + ".");
+        }
+        return "[" + columnName.Replace("]", "]]") + "]";
+    }
+};
