@@ -8,32 +8,6 @@ using System.Security.Cryptography;
 public partial class UserDefinedFunctions
 {
     /// <summary>
-    /// Brackets each dot-separated part of a name so it is used as an identifier. Existing brackets
-    /// are stripped first and inner ']' is doubled. For example, "dbo.[a]]b]" becomes
-    /// "[dbo].[a]]b]". A null name stays null.
-    /// </summary>
-    private static string QuoteName(string name)
-    {
-        if (name == null)
-        {
-            return null;
-        }
-        string[] parts = name.Split('.');
-        for (int i = 0; i < parts.Length; i++)
-        {
-            string part = parts[i].Trim();
-            if (part.Length >= 2 && part[0] == '[' && part[part.Length - 1] == ']')
-            {
-                // Undoes the escaping inside brackets that are already present. Without this, the
-                // next line would double the brackets again.
-                part = part.Substring(1, part.Length - 2).Replace("]]", "]");
-            }
-            parts[i] = "[" + part.Replace("]", "]]") + "]";
-        }
-        return string.Join(".", parts);
-    }
-
-    /// <summary>
     /// Pearson correlation of two columns over rows whose time field falls between theTime minus
     /// fromMinutesAgo and theTime minus toMinutesAgo, both ends inclusive. Any failure after the
     /// licence check returns SQL NULL instead of raising.

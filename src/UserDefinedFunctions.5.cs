@@ -931,15 +931,6 @@ public partial class UserDefinedFunctions
     }
 
     /// <summary>
-    /// Wraps the name in brackets and doubles any closing bracket, so "a]b" becomes "[a]]b]" and
-    /// cannot end the identifier early. A null name throws.
-    /// </summary>
-    private static string QuoteIdentifier(string name)
-    {
-        return "[" + name.Replace("]", "]]") + "]";
-    }
-
-    /// <summary>
     /// Turns a one-, two- or three-part name into a fully quoted db.schema.object. The name is
     /// passed as a parameter and never put into the SQL text. Without a database part, the current
     /// database is used.
