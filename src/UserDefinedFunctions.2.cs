@@ -302,8 +302,7 @@ public partial class UserDefinedFunctions
             {
                 string queryString = "";
 
-                // Despite the name family, this uses the sample var, not VarP.
-                queryString = "Select Var(" + QuoteIdentifier(varName) + ")  from " + tableName;
+                queryString = "Select VarP(" + QuoteIdentifier(varName) + ")  from " + tableName;
                 // The Id window is inclusive at both ends, so it covers N+1 Id values. Example: Id
                 // 100 and N 10 select Ids 90 through 100. The bound is SqlDouble text, so a
                 // fractional Id is compared as is.

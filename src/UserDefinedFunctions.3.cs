@@ -33,8 +33,7 @@ public partial class UserDefinedFunctions
         varNameX = QuoteName(varNameX);
         varNameY = QuoteName(varNameY);
         IdFieldName = QuoteName(IdFieldName);
-        // The counter is a 16-bit value, so a window with more than 32767 rows overflows it.
-        SqlInt16 countR = 0;
+        SqlInt32 countR = 0;
         
         try
         {
@@ -109,7 +108,7 @@ public partial class UserDefinedFunctions
 		catch (Exception ex)
 		{
 			// Any failure inside the query block is turned into a SQL NULL result. This includes a
-			// NULL aggregate, a non-float column, or a count that overflows the Int16 counter.
+			// NULL aggregate or a non-float column.
 			return SqlDouble.Null;
 		}
     }
@@ -135,7 +134,7 @@ public partial class UserDefinedFunctions
         SqlDouble stdevx=0;
         SqlDouble stdevy=0;
         SqlDouble result=0;
-        SqlInt16 countR = 0;
+        SqlInt32 countR = 0;
         // This is a tick copy of theTime. The DateTimeKind becomes Unspecified.
         DateTime theTime2 = new DateTime(theTime.Ticks); //Копіюємо
         DateTime theTime1 = new DateTime();
@@ -246,9 +245,9 @@ public partial class UserDefinedFunctions
             {
                 return (SqlDouble)0;
             }
-            result = cov / countR;
-            // The stdev figures come from SQL Server STDEV, which divides by n-1, while cov above
-            // divides by n. The result is therefore scaled by (n-1)/n compared with the Pearson r.
+            // The stdev figures come from SQL Server STDEV, which divides by n-1, so the cross
+            // products are divided by n-1 too, giving the Pearson r.
+            result = cov / (countR - 1);
             result = result / (stdevx * stdevy);
             reader.Close();
             cmd.Dispose();

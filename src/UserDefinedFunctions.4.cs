@@ -29,8 +29,7 @@ public partial class UserDefinedFunctions
         SqlDouble ymean=0.0;
         SqlDouble xstd=0.0;
         SqlDouble ystd=0.0;
-        // SqlInt16 counting throws once it passes 32767 rows, which also ends in a NULL result.
-        SqlInt16 Counter=0;
+        SqlInt32 Counter=0;
         tableName=QuoteName(tableName);
         varNameX=QuoteName(varNameX);
         varNameY=QuoteName(varNameY);
@@ -166,8 +165,9 @@ public partial class UserDefinedFunctions
                 return 0;
             }
             
-            // Divides by the row count. With 4 rows and a product sum of 8, this step gives 2.
-            corr=corr/(SqlDouble)Counter;
+            // Divides by the row count less one, as STDEV does. With 4 rows and a product sum of
+            // 9, this step gives 3.
+            corr=corr/(SqlDouble)(Counter-1);
             // If either standard deviation is zero, SqlDouble division throws and NULL is
             // returned. STDEV of a single row is NULL, so a one-row window also returns NULL.
             corr=corr/(xstd*ystd);
@@ -417,7 +417,7 @@ public partial class UserDefinedFunctions
         SqlDouble corr=0.0;
         SqlDouble xmean=0.0;
         SqlDouble ymean=0.0;
-        SqlInt16 Counter=0;
+        SqlInt32 Counter=0;
         tableName=QuoteName(tableName);
         varNameX=QuoteName(varNameX);
         varNameY=QuoteName(varNameY);

@@ -65,7 +65,7 @@ public partial class UserDefinedFunctions
         SqlDouble xave = 0.0;
         SqlDouble yave = 0.0;
         SqlDouble cv = 0.0;
-        SqlInt16 ct = 0;
+        SqlInt32 ct = 0;
         DateTime theTime1 = new DateTime(theTime.Ticks);
         DateTime fromtime = new DateTime();
         fromtime = theTime1.AddMinutes(-N);

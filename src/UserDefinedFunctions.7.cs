@@ -179,7 +179,7 @@ public partial class UserDefinedFunctions
         System.Data.SqlTypes.SqlDouble AvgY = (SqlDouble)(0);
         System.Data.SqlTypes.SqlDouble SumXY = (SqlDouble)(0);
         System.Data.SqlTypes.SqlDouble Cov = (SqlDouble)(0);
-        System.Data.SqlTypes.SqlInt16 cnt = (SqlInt16)(0);
+        System.Data.SqlTypes.SqlInt32 cnt = (SqlInt32)(0);
 
         DateTime nowTicks = new DateTime(theTime.Ticks);
         DateTime mins;
@@ -241,7 +241,7 @@ public partial class UserDefinedFunctions
                 {
                     while (theReader.Read() == true)
                     {
-                        cnt += (SqlInt16)1;
+                        cnt += (SqlInt32)1;
                         SumXY = SumXY + (((System.Data.SqlTypes.SqlDouble)(theReader.GetDouble(0)) - AvgX) * ((System.Data.SqlTypes.SqlDouble)(theReader.GetDouble(1)) - AvgY));
                     }
 
@@ -281,7 +281,7 @@ public partial class UserDefinedFunctions
         System.Data.SqlTypes.SqlDouble StdevY = (SqlDouble)(0);
         System.Data.SqlTypes.SqlDouble SumXY = (SqlDouble)(0);
         System.Data.SqlTypes.SqlDouble Cov = (SqlDouble)(0);
-        System.Data.SqlTypes.SqlInt16 cnt = (SqlInt16)(0);
+        System.Data.SqlTypes.SqlInt32 cnt = (SqlInt32)(0);
 
         string cmd;
         try
@@ -371,7 +371,7 @@ public partial class UserDefinedFunctions
                 {
                     while (theReader.Read() == true)
                     {
-                        cnt += (SqlInt16)1;
+                        cnt += (SqlInt32)1;
                         SumXY = SumXY + (((System.Data.SqlTypes.SqlDouble)(theReader.GetDouble(0)) - AvgX) * ((System.Data.SqlTypes.SqlDouble)(theReader.GetDouble(1)) - AvgY));
                     }
 
@@ -380,7 +380,7 @@ public partial class UserDefinedFunctions
                 {
                     return (SqlDouble)(0);
                 }
-                Cov = SumXY / (SqlDouble)cnt;
+                Cov = SumXY / (SqlDouble)(cnt - 1);
                 Cov = Cov / (StdevX * StdevY);
                 theReader.Close();
                 theCmd.Dispose();

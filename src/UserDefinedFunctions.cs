@@ -260,7 +260,7 @@ public partial class UserDefinedFunctions
         SqlDouble theStdevY = 0;
         SqlDouble theSum = 0;
         SqlDouble theCorrelation = 0;
-        SqlInt16 N=0;
+        SqlInt32 N=0;
         SqlConnection conn;
         SqlCommand queryGetClosestIndices;
         SqlDataReader Record;
@@ -356,7 +356,7 @@ public partial class UserDefinedFunctions
                 {
                     return 0;
                 }
-                theSum = theSum / N;
+                theSum = theSum / (N - 1);
                 theCorrelation = theSum / (theStdevX * theStdevY);
 
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlTypes;
+using System.IO;
 using Xunit;
 
 /// <summary>
@@ -68,6 +69,7 @@ public class UserDefinedFunctionsTests : IClassFixture<Data1Fixture>
     {
         Near(62.0 / 9, UserDefinedFunctions.VarPLastMin("Data1", "y", 2, "time", Now));
         Near(14.0 / 3, UserDefinedFunctions.VarPTimeWindow("Data1", "y", 4, 2, "time", Now));
+        Near(62.0 / 9, UserDefinedFunctions.VarPLastN("Data1", "y", 2, "id", 6));
         Near(14.0 / 3, UserDefinedFunctions.VarPLagN("Data1", "y", 4, 2, "id", 6));
     }
 
@@ -98,6 +100,37 @@ public class UserDefinedFunctionsTests : IClassFixture<Data1Fixture>
         Near(8.0 / 3, UserDefinedFunctions.CovTimeWindow("Data1", "x", "y", 4, 2, "time", Now));
         Near(10.0 / 3, UserDefinedFunctions.CovLastN("Data1", "x", "y", 2, "id", 6));
         Near(8.0 / 3, UserDefinedFunctions.CovLagN("Data1", "x", "y", 4, 2, "id", 6));
+    }
+
+    [Fact]
+    public void Correlation()
+    {
+        // Pearson's r, Sxy / sqrt(Sxx * Syy): ids 4 to 6 have Sxy 10, Sxx 8 and Syy 62/3; ids 2
+        // to 4 have Sxy 8, Sxx 8 and Syy 14.
+        double last = 10 / Math.Sqrt(8 * 62.0 / 3);
+        double earlier = 8 / Math.Sqrt(8 * 14);
+        Near(last, UserDefinedFunctions.CorrLastMin("Data1", "x", "y", 2, "time", Now));
+        Near(earlier, UserDefinedFunctions.CorrTimeWindow("Data1", "x", "y", 4, 2, "time", Now));
+        Near(last, UserDefinedFunctions.CorrLastN("Data1", "x", "y", 2, "id", 6));
+        Near(earlier, UserDefinedFunctions.CorrLagN("Data1", "x", "y", 4, 2, "id", 6));
+    }
+
+    [Fact]
+    public void CovarianceCountsPast32767Rows()
+    {
+        // x = y = id for ids 1 to 40000: the covariance is the population variance (n^2 - 1) / 12.
+        string path = Data1Fixture.Create(40000, i => new DateTime(2026, 1, 1).AddSeconds(i), i => i + 1, i => i + 1);
+        string shared = Environment.GetEnvironmentVariable("CONTEXT_DATABASE");
+        Environment.SetEnvironmentVariable("CONTEXT_DATABASE", path);
+        try
+        {
+            Near((40000.0 * 40000 - 1) / 12, UserDefinedFunctions.CovLastN("Data1", "x", "y", 39999, "id", 40000));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CONTEXT_DATABASE", shared);
+            File.Delete(path);
+        }
     }
 
     [Fact]
