@@ -276,13 +276,11 @@ namespace System.Data.SqlClient
         // (-1 where it has no fixed length); NULL where the table or the column isn't there.
         private static long? ColumnLength(SqliteConnection connection, string table, string column)
         {
-            long? id = ObjectId(connection, table);
-            if (id == null)
+            if (ObjectId(connection, table) == null)
             {
                 return null;
             }
-            string database = NamePart(table, 3) ?? "main";
-            object type = Scalar(connection, "select type from pragma_table_info(@p0, @p1) where name = @p2 collate nocase", ObjectName(connection, id, DatabaseId(connection, database)), database, column);
+            object type = Scalar(connection, "select type from pragma_table_info(@p0, @p1) where name = @p2 collate nocase", NamePart(table, 1), NamePart(table, 3) ?? "main", column);
             if (type == null)
             {
                 return null;
