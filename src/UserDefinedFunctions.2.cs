@@ -37,12 +37,12 @@ public partial class UserDefinedFunctions
                 // an empty window. The empty case therefore reaches GetDouble on a NULL, throws,
                 // and the catch returns NULL.
                 queryString = "Select VarP(" + QuoteIdentifier(varName) + ")  from " + tableName;//VarP calculates the variance of the population, not the sample
-                // The window bounds are written as 'yyyy/M/d H:m:s.fff'-style literals without
-                // zero padding, and SQL Server parses them under the session's date settings. Both
+                // The window bounds are written as 'yyyy/M/d H:m:s.fff'-style literals, the milliseconds in
+                // three digits, and SQL Server parses them under the session's date settings. Both
                 // bounds are inclusive. Example: theTime 10:30 and N 15 select rows from 10:15
                 // through 10:30.
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString() + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + currTime.Year.ToString() + "/" + currTime.Month.ToString() + "/" + currTime.Day.ToString() + " " + currTime.Hour.ToString() + ":" + currTime.Minute.ToString() + ":" + currTime.Second.ToString() + "." + currTime.Millisecond.ToString() + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + currTime.Year.ToString() + "/" + currTime.Month.ToString() + "/" + currTime.Day.ToString() + " " + currTime.Hour.ToString() + ":" + currTime.Minute.ToString() + ":" + currTime.Second.ToString() + "." + currTime.Millisecond.ToString("000") + "' ";
 
 
                 conn.Open();
@@ -90,8 +90,8 @@ public partial class UserDefinedFunctions
                 string queryString = "";
 
                 queryString = "Select sum(" + QuoteIdentifier(varName) + ")  from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString() + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString() + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
 
 
                 conn.Open();
@@ -140,8 +140,8 @@ public partial class UserDefinedFunctions
                 
                 string queryString = "";
                 queryString = "Select " + QuoteIdentifier(varNameX) + "," + QuoteIdentifier(varNameY) + " from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString() + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + currTime.Year.ToString() + "/" + currTime.Month.ToString() + "/" + currTime.Day.ToString() + " " + currTime.Hour.ToString() + ":" + currTime.Minute.ToString() + ":" + currTime.Second.ToString() + "." + currTime.Millisecond.ToString() + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + currTime.Year.ToString() + "/" + currTime.Month.ToString() + "/" + currTime.Day.ToString() + " " + currTime.Hour.ToString() + ":" + currTime.Minute.ToString() + ":" + currTime.Second.ToString() + "." + currTime.Millisecond.ToString("000") + "' ";
 
                 conn.Open();
                 SqlCommand cmd = new SqlCommand(queryString, conn);
@@ -210,8 +210,8 @@ public partial class UserDefinedFunctions
                 // avg over an integer column returns an integer (truncated) type, which GetDouble
                 // cannot read, so such a call returns NULL.
                 queryString = "Select avg(" + QuoteIdentifier(varName) + ")  from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString() + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString() + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
 
 
                 conn.Open();
@@ -258,8 +258,8 @@ public partial class UserDefinedFunctions
                 // population VarP. A window with a single row gives NULL, and the call returns
                 // NULL.
                 queryString = "Select var(" + QuoteIdentifier(varName) + ")  from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString() + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString() + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
 
 
                 conn.Open();
@@ -392,8 +392,8 @@ public partial class UserDefinedFunctions
             {               
                 String queryString = "";
                 queryString = "Select " + QuoteIdentifier(varNameX) + "," + QuoteIdentifier(varNameY) + " from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString() + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString() + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
 
                 conn.Open();
                 SqlCommand cmd = new SqlCommand(queryString, conn);

@@ -153,9 +153,10 @@ public partial class UserDefinedFunctions
 
             query = "Select avg(" + varNameX + ")  from " + tableName;
             // The bounds are written as literal text in year/month/day h:m:s.ms form. The fields
-            // are not zero-padded, so SQL Server has to parse a value such as '2/3/4 5:6:7.8'.
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond + "' ";
+            // are not zero-padded but the milliseconds, written in three digits, so SQL Server has
+            // to parse a value such as '2/3/4 5:6:7.008'.
+            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
+            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
 
 			SqlCommand cmd = new SqlCommand(query, conn);
             conn.Open();
@@ -175,8 +176,8 @@ public partial class UserDefinedFunctions
             query = "";
             // The standard deviation is computed over the same time window as the mean just above.
             query = "Select stdev(" + varNameX + ")  from " + tableName;
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond + "' ";
+            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
+            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
 			cmd = new SqlCommand(query, conn);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
@@ -192,8 +193,8 @@ public partial class UserDefinedFunctions
             reader.Close();
 
             query = "Select avg(" + varNameY + ")  from " + tableName;
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond + "' ";
+            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
+            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
              cmd = new SqlCommand(query, conn);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
@@ -210,8 +211,8 @@ public partial class UserDefinedFunctions
 
             query = "";
             query = "Select stdev(" + varNameY + ")  from " + tableName;
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond + "' ";
+            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
+            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
              cmd = new SqlCommand(query, conn);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
@@ -228,8 +229,8 @@ public partial class UserDefinedFunctions
 
             //знайдемо коваріацію
             query = "Select " + varNameX + "," + varNameY + " from " + tableName;
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond + "' ";
+            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
+            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
             cmd = new SqlCommand(query, conn);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)

@@ -55,8 +55,8 @@ public partial class UserDefinedFunctions
             string commandStr="";
        
             commandStr="Select avg(" + varNameX +")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString()+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString()+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
 
 
@@ -85,8 +85,8 @@ public partial class UserDefinedFunctions
             commandStr="";
        
             commandStr="Select stdev(" + varNameX +")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString()+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString()+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
             command = new SqlCommand(commandStr, outerConnection);
             reader = command.ExecuteReader();
@@ -102,8 +102,8 @@ public partial class UserDefinedFunctions
             reader.Close();//end std 1
 
             commandStr="Select avg(" + varNameY +")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString()+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString()+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
 
             command = new SqlCommand(commandStr, outerConnection);
@@ -123,8 +123,8 @@ public partial class UserDefinedFunctions
             commandStr="";
        
             commandStr="Select stdev(" + varNameY +")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString()+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString()+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
             command = new SqlCommand(commandStr, outerConnection);
             reader = command.ExecuteReader();
@@ -140,8 +140,8 @@ public partial class UserDefinedFunctions
             reader.Close();//end std 2
 
         commandStr="Select "+varNameX+","+varNameY+" from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString()+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString()+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
 
             command = new SqlCommand(commandStr, outerConnection);
@@ -292,8 +292,8 @@ public partial class UserDefinedFunctions
             string commandStr="";
        
             commandStr="Select max(" + varName +")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString()+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString()+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
 
 
@@ -363,8 +363,8 @@ public partial class UserDefinedFunctions
             string commandStr="";
        
         commandStr="Select Var("+varName+")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString()+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ time2.Year.ToString()+"/"+ time2.Month.ToString()+"/"+ time2.Day.ToString()+" "+ time2.Hour.ToString()+":"+ time2.Minute.ToString()+":"+ time2.Second.ToString()+"."+time2.Millisecond.ToString()+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ time2.Year.ToString()+"/"+ time2.Month.ToString()+"/"+ time2.Day.ToString()+" "+ time2.Hour.ToString()+":"+ time2.Minute.ToString()+":"+ time2.Second.ToString()+"."+time2.Millisecond.ToString("000")+"' ";
 
 
             outerConnection.Open();

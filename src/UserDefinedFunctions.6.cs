@@ -81,8 +81,8 @@ public partial class UserDefinedFunctions
                 //execute SQL for count X average.
                 string s = "";
                 s = "Select avg(" + xColumn + ")  from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
-                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString() + "' ";
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
+                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader();
@@ -100,8 +100,8 @@ public partial class UserDefinedFunctions
                 reader.Close();
                 //execute SQL for count Y avergge.
                 s = "Select avg(" + yColumn + ")  from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
-                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString() + "' ";
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
+                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
                 myCommand = new SqlCommand(s, myConnection);
                 reader = myCommand.ExecuteReader();
                 {
@@ -118,8 +118,8 @@ public partial class UserDefinedFunctions
                 reader.Close();
                 //execute SQL.
                 s = "Select " + xColumn + "," + yColumn + " from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
-                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString() + "' ";
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
+                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
                 myCommand = new SqlCommand(s, myConnection);
                 reader = myCommand.ExecuteReader();
                 {
@@ -218,8 +218,8 @@ public partial class UserDefinedFunctions
                 //execute SQL.
                 string s = "";
                 s = "Select stdev(" + varColumn + ")  from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
-                s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString() + "' ";
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
+                s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString("000") + "' ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader();
@@ -321,8 +321,8 @@ public partial class UserDefinedFunctions
                 //execute SQL.
                 string s = "";
                 s = "Select " + varColumn + "," + timeColumn + " from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString() + "' ";
-                s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString() + "' ";
+                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
+                s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString("000") + "' ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader(); //execute SQL
@@ -426,8 +426,8 @@ public partial class UserDefinedFunctions
                 //execute SQL for count.
                 string s = "";
                 s = "Select Count(*)  from " + tableName;
-                s += " where " + timeColumn + ">='" + fromTime.Year.ToString() + "/" + fromTime.Month.ToString() + "/" + fromTime.Day.ToString() + " " + fromTime.Hour.ToString() + ":" + fromTime.Minute.ToString() + ":" + fromTime.Second.ToString() + "." + fromTime.Millisecond.ToString() + "' ";
-                s += " and " + timeColumn + "<='" + toTime.Year.ToString() + "/" + toTime.Month.ToString() + "/" + toTime.Day.ToString() + " " + toTime.Hour.ToString() + ":" + toTime.Minute.ToString() + ":" + toTime.Second.ToString() + "." + toTime.Millisecond.ToString() + "' ";
+                s += " where " + timeColumn + ">='" + fromTime.Year.ToString() + "/" + fromTime.Month.ToString() + "/" + fromTime.Day.ToString() + " " + fromTime.Hour.ToString() + ":" + fromTime.Minute.ToString() + ":" + fromTime.Second.ToString() + "." + fromTime.Millisecond.ToString("000") + "' ";
+                s += " and " + timeColumn + "<='" + toTime.Year.ToString() + "/" + toTime.Month.ToString() + "/" + toTime.Day.ToString() + " " + toTime.Hour.ToString() + ":" + toTime.Minute.ToString() + ":" + toTime.Second.ToString() + "." + toTime.Millisecond.ToString("000") + "' ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader();
@@ -473,8 +473,8 @@ public partial class UserDefinedFunctions
                 //execute SQL for count.
                 string s = "";
                 s = "Select Count(*) from " + tableName;
-                s += " where " + timeColumn + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString() + "' ";
-                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString() + "' ";
+                s += " where " + timeColumn + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
+                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader();

@@ -73,8 +73,8 @@ public partial class UserDefinedFunctions
                 String Sql;
                 Sql = "";
                 Sql = "Select avg(" + varName + ")  from " + tableName;
-                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString() + "' ";
-                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString() + "' ";
+                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
+                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString("000") + "' ";
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);
@@ -167,8 +167,8 @@ public partial class UserDefinedFunctions
                 String Sql;
                 Sql = "";
                 Sql = "Select stdevp(" + varName + ")  from " + tableName;
-                Sql = Sql + " where " + TimeFieldName + ">='" + TheLatestTime.Year.ToString() + "/" + TheLatestTime.Month.ToString() + "/" + TheLatestTime.Day.ToString() + " " + TheLatestTime.Hour.ToString() + ":" + TheLatestTime.Minute.ToString() + ":" + TheLatestTime.Second.ToString() + "." + TheLatestTime.Millisecond.ToString() + "' ";
-                Sql = Sql + " and " + TimeFieldName + "<='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString() + "' ";
+                Sql = Sql + " where " + TimeFieldName + ">='" + TheLatestTime.Year.ToString() + "/" + TheLatestTime.Month.ToString() + "/" + TheLatestTime.Day.ToString() + " " + TheLatestTime.Hour.ToString() + ":" + TheLatestTime.Minute.ToString() + ":" + TheLatestTime.Second.ToString() + "." + TheLatestTime.Millisecond.ToString("000") + "' ";
+                Sql = Sql + " and " + TimeFieldName + "<='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);
@@ -218,8 +218,8 @@ public partial class UserDefinedFunctions
                 String Sql;
                 Sql = "";
                 Sql = "Select Min(" + varName + ")  from " + tableName;
-                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString() + "' ";
-                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString() + "' ";
+                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
+                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString("000") + "' ";
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);
@@ -437,8 +437,8 @@ public partial class UserDefinedFunctions
                 String Sql;
                 Sql = "";
                 Sql = "Select Stdev(" + varName + ")  from " + tableName;
-                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString() + "' ";
-                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString() + "' ";
+                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
+                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString("000") + "' ";
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);

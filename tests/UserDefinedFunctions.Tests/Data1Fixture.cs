@@ -36,7 +36,7 @@ public sealed class Data1Fixture : IDisposable
                 {
                     command.Parameters.Clear();
                     command.Parameters.AddWithValue("@id", i + 1);
-                    command.Parameters.AddWithValue("@time", time(i).ToString("yyyy-MM-dd HH:mm:ss"));
+                    command.Parameters.AddWithValue("@time", time(i).ToString("yyyy-MM-dd HH:mm:ss.FFF"));
                     command.Parameters.AddWithValue("@x", x(i));
                     command.Parameters.AddWithValue("@y", y(i));
                     command.ExecuteNonQuery();

@@ -134,6 +134,38 @@ public class UserDefinedFunctionsTests : IClassFixture<Data1Fixture>
     }
 
     [Fact]
+    public void TimeWindowBoundsKeepTheirMilliseconds()
+    {
+        // The last 2 minutes before 10:05:00.040 run from 10:03:00.040: they hold y 10, 20, 40
+        // and not 80 at 10:05:00.300; x equals y on them. Read as .400, the bounds would take
+        // the last three rows instead.
+        DateTime[] times =
+        {
+            new DateTime(2026, 1, 1, 10, 3, 0, 200), new DateTime(2026, 1, 1, 10, 4, 0),
+            new DateTime(2026, 1, 1, 10, 5, 0), new DateTime(2026, 1, 1, 10, 5, 0, 300)
+        };
+        double[] y = { 10, 20, 40, 80 };
+        double[] x = { 10, 20, 40, 0 };
+        string path = Data1Fixture.Create(4, i => times[i], i => x[i], i => y[i]);
+        string shared = Environment.GetEnvironmentVariable("CONTEXT_DATABASE");
+        Environment.SetEnvironmentVariable("CONTEXT_DATABASE", path);
+        try
+        {
+            DateTime now = new DateTime(2026, 1, 1, 10, 5, 0, 40);
+            Near(70.0 / 3, UserDefinedFunctions.AvgLastMin("Data1", "y", 2, "time", now));
+            Near(70, UserDefinedFunctions.SumTimeWindow("Data1", "y", 2, 0, "time", now));
+            Near(1, UserDefinedFunctions.CorrLastMin("Data1", "x", "y", 2, "time", now));
+            Near(700.0 / 3, UserDefinedFunctions.VarLastMin("Data1", "y", 2, "time", now));
+            Near(1400.0 / 9, UserDefinedFunctions.CovLastMin("Data1", "x", "y", 2, "time", now));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CONTEXT_DATABASE", shared);
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void SlopeAgainstRowPosition()
     {
         // y 9, 8, 14 at positions 1, 2, 3: (14 - 9) / 2; y 5, 4, 9: (9 - 5) / 2.
