@@ -18,6 +18,22 @@ public class UserDefinedFunctionsTests : IClassFixture<Data1Fixture>
         Assert.Equal(expected, actual.Value, 9);
     }
 
+    /// <summary>Runs the calls on the Data1 of the SQLite file at path, then deletes it.</summary>
+    private static void OnOwnData1(string path, Action calls)
+    {
+        string shared = Environment.GetEnvironmentVariable("CONTEXT_DATABASE");
+        Environment.SetEnvironmentVariable("CONTEXT_DATABASE", path);
+        try
+        {
+            calls();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CONTEXT_DATABASE", shared);
+            File.Delete(path);
+        }
+    }
+
     [Fact]
     public void Average()
     {
@@ -120,17 +136,8 @@ public class UserDefinedFunctionsTests : IClassFixture<Data1Fixture>
     {
         // x = y = id for ids 1 to 40000: the covariance is the population variance (n^2 - 1) / 12.
         string path = Data1Fixture.Create(40000, i => new DateTime(2026, 1, 1).AddSeconds(i), i => i + 1, i => i + 1);
-        string shared = Environment.GetEnvironmentVariable("CONTEXT_DATABASE");
-        Environment.SetEnvironmentVariable("CONTEXT_DATABASE", path);
-        try
-        {
-            Near((40000.0 * 40000 - 1) / 12, UserDefinedFunctions.CovLastN("Data1", "x", "y", 39999, "id", 40000));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CONTEXT_DATABASE", shared);
-            File.Delete(path);
-        }
+        OnOwnData1(path, () =>
+            Near((40000.0 * 40000 - 1) / 12, UserDefinedFunctions.CovLastN("Data1", "x", "y", 39999, "id", 40000)));
     }
 
     [Fact]
@@ -147,9 +154,7 @@ public class UserDefinedFunctionsTests : IClassFixture<Data1Fixture>
         double[] y = { 10, 20, 40, 80 };
         double[] x = { 10, 20, 40, 0 };
         string path = Data1Fixture.Create(4, i => times[i], i => x[i], i => y[i]);
-        string shared = Environment.GetEnvironmentVariable("CONTEXT_DATABASE");
-        Environment.SetEnvironmentVariable("CONTEXT_DATABASE", path);
-        try
+        OnOwnData1(path, () =>
         {
             DateTime now = new DateTime(2026, 1, 1, 10, 5, 0, 40);
             Near(70.0 / 3, UserDefinedFunctions.AvgLastMin("Data1", "y", 2, "time", now));
@@ -157,12 +162,7 @@ public class UserDefinedFunctionsTests : IClassFixture<Data1Fixture>
             Near(1, UserDefinedFunctions.CorrLastMin("Data1", "x", "y", 2, "time", now));
             Near(700.0 / 3, UserDefinedFunctions.VarLastMin("Data1", "y", 2, "time", now));
             Near(1400.0 / 9, UserDefinedFunctions.CovLastMin("Data1", "x", "y", 2, "time", now));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CONTEXT_DATABASE", shared);
-            File.Delete(path);
-        }
+        });
     }
 
     [Fact]
