@@ -22,6 +22,8 @@ public partial class UserDefinedFunctions
         }
 
         System.Data.SqlTypes.SqlDouble rtn = (SqlDouble)(0);
+        varName = QuoteName(varName);
+        TimeFieldName = QuoteName(TimeFieldName);
 
         DateTime nowTicks = new DateTime(theTime.Ticks);
         DateTime mins;
@@ -74,6 +76,8 @@ public partial class UserDefinedFunctions
         }
 
         System.Data.SqlTypes.SqlDouble rtn = (SqlDouble)(0);
+        varName = QuoteName(varName);
+        TimeFieldName = QuoteName(TimeFieldName);
 
         DateTime nowTicks = new DateTime(theTime.Ticks);
         DateTime upMinTicks;
@@ -128,6 +132,8 @@ public partial class UserDefinedFunctions
         }
 
         System.Data.SqlTypes.SqlDouble rtn = (SqlDouble)(0);
+        varName = QuoteName(varName);
+        IdFieldName = QuoteName(IdFieldName);
 
         string cmd;
         try
@@ -180,6 +186,9 @@ public partial class UserDefinedFunctions
         System.Data.SqlTypes.SqlDouble SumXY = (SqlDouble)(0);
         System.Data.SqlTypes.SqlDouble Cov = (SqlDouble)(0);
         System.Data.SqlTypes.SqlInt32 cnt = (SqlInt32)(0);
+        varNameX = QuoteName(varNameX);
+        varNameY = QuoteName(varNameY);
+        TimeFieldName = QuoteName(TimeFieldName);
 
         DateTime nowTicks = new DateTime(theTime.Ticks);
         DateTime mins;
@@ -282,6 +291,9 @@ public partial class UserDefinedFunctions
         System.Data.SqlTypes.SqlDouble SumXY = (SqlDouble)(0);
         System.Data.SqlTypes.SqlDouble Cov = (SqlDouble)(0);
         System.Data.SqlTypes.SqlInt32 cnt = (SqlInt32)(0);
+        varNameX = QuoteName(varNameX);
+        varNameY = QuoteName(varNameY);
+        IdFieldName = QuoteName(IdFieldName);
 
         string cmd;
         try

@@ -14,6 +14,8 @@ public partial class UserDefinedFunctions
             throw new ArgumentException(AllowedTableName);     
         
         SqlDouble theMax = 0;
+        varName = QuoteName(varName);
+        IdFieldName = QuoteName(IdFieldName);
 
         try
         {
@@ -59,6 +61,8 @@ public partial class UserDefinedFunctions
             throw new ArgumentException(AllowedTableName);            
         
         SqlDouble theAvg = 0;
+        varName = QuoteName(varName);
+        TimeFieldName = QuoteName(TimeFieldName);
 
 
         DateTime TheCurrentTime = new DateTime(theTime.Ticks);
@@ -108,6 +112,8 @@ public partial class UserDefinedFunctions
             throw new ArgumentException(AllowedTableName);
                          
         SqlDouble theVar = 0;
+        varName = QuoteName(varName);
+        IdFieldName = QuoteName(IdFieldName);
 
         try
         {
@@ -152,6 +158,8 @@ public partial class UserDefinedFunctions
             throw new ArgumentException(AllowedTableName);      
         
         SqlDouble theStdev = 0;
+        varName = QuoteName(varName);
+        TimeFieldName = QuoteName(TimeFieldName);
         DateTime TheCurrentTime = new DateTime(theTime.Ticks);
         DateTime TheEarliestTime;
         DateTime TheLatestTime;
@@ -204,6 +212,8 @@ public partial class UserDefinedFunctions
             throw new ArgumentException(AllowedTableName);
         
         SqlDouble theMin = 0;
+        varName = QuoteName(varName);
+        TimeFieldName = QuoteName(TimeFieldName);
 
 
         DateTime TheCurrentTime = new DateTime(theTime.Ticks);
@@ -261,6 +271,9 @@ public partial class UserDefinedFunctions
         SqlDouble theSum = 0;
         SqlDouble theCorrelation = 0;
         SqlInt32 N=0;
+        varNameX = QuoteName(varNameX);
+        varNameY = QuoteName(varNameY);
+        IdFieldName = QuoteName(IdFieldName);
         SqlConnection conn;
         SqlCommand queryGetClosestIndices;
         SqlDataReader Record;
@@ -380,6 +393,8 @@ public partial class UserDefinedFunctions
             throw new ArgumentException(AllowedTableName); 
         
         SqlDouble theAvg = 0;
+        varName = QuoteName(varName);
+        IdFieldName = QuoteName(IdFieldName);
 
         try
         {
@@ -424,6 +439,8 @@ public partial class UserDefinedFunctions
 
         
         SqlDouble theStdev = 0;
+        varName = QuoteName(varName);
+        TimeFieldName = QuoteName(TimeFieldName);
         DateTime TheCurrentTime = new DateTime(theTime.Ticks);
         DateTime TheEarliestTime;
         TheEarliestTime = TheCurrentTime.AddMinutes(0 - N);
@@ -471,6 +488,8 @@ public partial class UserDefinedFunctions
             throw new ArgumentException(AllowedTableName);       
         
         SqlDouble theStdev = 0;
+        varName = QuoteName(varName);
+        IdFieldName = QuoteName(IdFieldName);
 
         try
         {
@@ -514,6 +533,8 @@ public partial class UserDefinedFunctions
         string AllowedTableName = "";
         if (!CheckLicens(tableName, ref AllowedTableName))
             throw new ArgumentException(AllowedTableName);  
+        varName = QuoteName(varName);
+        IdFieldName = QuoteName(IdFieldName);
         
         try
         {

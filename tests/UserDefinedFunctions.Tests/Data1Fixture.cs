@@ -19,7 +19,10 @@ public sealed class Data1Fixture : IDisposable
         Environment.SetEnvironmentVariable("CONTEXT_DATABASE", Path);
     }
 
-    /// <summary>Writes rows 1..count of Data1 to a new SQLite file and returns its path.</summary>
+    /// <summary>
+    /// Writes rows 1..count of Data1 to a new SQLite file and returns its path. "y value" holds y
+    /// again under a name that needs brackets.
+    /// </summary>
     public static string Create(int count, Func<int, DateTime> time, Func<int, double> x, Func<int, double> y)
     {
         string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".db");
@@ -29,9 +32,9 @@ public sealed class Data1Fixture : IDisposable
             using (SqliteTransaction transaction = connection.BeginTransaction())
             using (SqliteCommand command = connection.CreateCommand())
             {
-                command.CommandText = "create table Data1 (id int, time datetime, x float, y float)";
+                command.CommandText = "create table Data1 (id int, time datetime, x float, y float, [y value] float)";
                 command.ExecuteNonQuery();
-                command.CommandText = "insert into Data1 values (@id, @time, @x, @y)";
+                command.CommandText = "insert into Data1 values (@id, @time, @x, @y, @y)";
                 for (int i = 0; i < count; i++)
                 {
                     command.Parameters.Clear();

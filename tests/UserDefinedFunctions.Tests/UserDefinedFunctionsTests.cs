@@ -132,6 +132,27 @@ public class UserDefinedFunctionsTests : IClassFixture<Data1Fixture>
     }
 
     [Fact]
+    public void ColumnNamesAreBracketed()
+    {
+        // "y value" holds y under a name that SQL reads only in brackets.
+        Near(9, UserDefinedFunctions.MaxLagN("Data1", "y value", 4, 2, "id", 6));
+        Near(31.0 / 3, UserDefinedFunctions.AvgLastMin("Data1", "y value", 2, "time", Now));
+        Near(14.0 / 3, UserDefinedFunctions.VarPLagN("Data1", "y value", 4, 2, "id", 6));
+        Near(Math.Sqrt(14.0 / 3), UserDefinedFunctions.StdevPTimeWindow("Data1", "y value", 4, 2, "time", Now));
+        Near(8, UserDefinedFunctions.MinLastMin("Data1", "y value", 2, "time", Now));
+        Near(8 / Math.Sqrt(8 * 14), UserDefinedFunctions.CorrLagN("Data1", "x", "y value", 4, 2, "id", 6));
+        Near(11, UserDefinedFunctions.AvgLastN("Data1", "y value", 2, "id", 6));
+        Near(Math.Sqrt(31.0 / 3), UserDefinedFunctions.StdevLastMin("Data1", "y value", 2, "time", Now));
+        Near(Math.Sqrt(31.0 / 3), UserDefinedFunctions.StdevLastN("Data1", "y value", 2, "id", 6));
+        Near(6, UserDefinedFunctions.AvgLagN("Data1", "y value", 4, 2, "id", 6));
+        Near(Math.Sqrt(62.0 / 9), UserDefinedFunctions.StdevPLastMin("Data1", "y value", 2, "time", Now));
+        Near(4, UserDefinedFunctions.MinTimeWindow("Data1", "y value", 4, 2, "time", Now));
+        Near(8, UserDefinedFunctions.MinLastN("Data1", "y value", 2, "id", 6));
+        Near(8.0 / 3, UserDefinedFunctions.CovTimeWindow("Data1", "x", "y value", 4, 2, "time", Now));
+        Near(10 / Math.Sqrt(8 * 62.0 / 3), UserDefinedFunctions.CorrLastN("Data1", "x", "y value", 2, "id", 6));
+    }
+
+    [Fact]
     public void CovarianceCountsPast32767Rows()
     {
         // x = y = id for ids 1 to 40000: the covariance is the population variance (n^2 - 1) / 12.
