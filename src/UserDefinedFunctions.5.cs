@@ -136,8 +136,8 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                // There is no ORDER BY, so the positions 1..n follow whatever order the server
-                // returns the rows in. The time field is selected but never read.
+                // The rows are ordered by the time field, so the positions 1..n follow time. The
+                // time field is selected but never read.
                 SQLsimple = "Select "+ QuoteIdentifier(varName)+ "," +QuoteIdentifier(TimeFieldName)+ "  from "+ ResolveTableName(conn, tableName);
 
 
@@ -148,6 +148,7 @@ public partial class UserDefinedFunctions
 
                 SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + myTime.Year.ToString() + "/" + myTime.Month.ToString() + "/" + myTime.Day.ToString() +
                     " " + myTime.Hour.ToString() + ":" + myTime.Minute.ToString() + ":" + myTime.Second.ToString() + "." + myTime.Millisecond.ToString("000") + "' ";
+                SQLsimple = SQLsimple + " order by " + QuoteIdentifier(TimeFieldName);
 
 
                 SqlCommand cmd = new SqlCommand(SQLsimple, conn);
@@ -438,8 +439,8 @@ public partial class UserDefinedFunctions
 
     /// <summary>
     /// This is the same positional slope as SlopVarLastMin, over ids in [Id − fromN, Id − toN].
-    /// Here d holds Σi², e holds Σi and f holds Σi·Σy. There is no ORDER BY, so position follows
-    /// the order the rows are returned in.
+    /// Here d holds Σi², e holds Σi and f holds Σi·Σy. The rows are ordered by id, so position
+    /// follows id.
     /// </summary>
     [SqlFunction(DataAccess = DataAccessKind.Read)]
     public static SqlDouble SlopVarLagN(string tableName,string varName, int fromN, int toN, string IdFieldName, SqlDouble Id)
@@ -484,6 +485,7 @@ public partial class UserDefinedFunctions
                 SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - fromN) + ")";
 
                 SQLsimple = SQLsimple + " and " + QuoteIdentifier(IdFieldName) + "<=(" + (Id - toN) + ")";
+                SQLsimple = SQLsimple + " order by " + QuoteIdentifier(IdFieldName);
 
 
 
@@ -884,6 +886,7 @@ public partial class UserDefinedFunctions
                 SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - N) + ")";
 
                 SQLsimple = SQLsimple + " and " + QuoteIdentifier(IdFieldName) + "<=(" + Id + ")";
+                SQLsimple = SQLsimple + " order by " + QuoteIdentifier(IdFieldName);
 
 
 

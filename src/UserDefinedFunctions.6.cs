@@ -323,6 +323,7 @@ public partial class UserDefinedFunctions
                 s = "Select " + varColumn + "," + timeColumn + " from " + tableName;
                 s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
                 s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString("000") + "' ";
+                s += " order by " + timeColumn;
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader(); //execute SQL

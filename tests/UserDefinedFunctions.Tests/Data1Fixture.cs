@@ -20,8 +20,8 @@ public sealed class Data1Fixture : IDisposable
     }
 
     /// <summary>
-    /// Writes rows 1..count of Data1 to a new SQLite file and returns its path. "y value" holds y
-    /// again under a name that needs brackets.
+    /// Writes rows 1..count of Data1 to a new SQLite file, last row first, and returns its path.
+    /// "y value" holds y again under a name that needs brackets.
     /// </summary>
     public static string Create(int count, Func<int, DateTime> time, Func<int, double> x, Func<int, double> y)
     {
@@ -35,7 +35,7 @@ public sealed class Data1Fixture : IDisposable
                 command.CommandText = "create table Data1 (id int, time datetime, x float, y float, [y value] float)";
                 command.ExecuteNonQuery();
                 command.CommandText = "insert into Data1 values (@id, @time, @x, @y, @y)";
-                for (int i = 0; i < count; i++)
+                for (int i = count - 1; i >= 0; i--)
                 {
                     command.Parameters.Clear();
                     command.Parameters.AddWithValue("@id", i + 1);
