@@ -51,9 +51,8 @@ public partial class UserDefinedFunctions
                 if (reader.HasRows)
                 {
                     reader.Read();
-                    // GetDouble requires the aggregate to come back as float. An integer column
-                    // gives int from sum, or bigint for a bigint column, and GetDouble then fails,
-                    // so the result is NULL.
+                    // GetDouble requires the aggregate to come back as float, as VarP does for
+                    // any column.
                     returnValue = (SqlDouble)reader.GetDouble(0);
                 }                
                 else
@@ -89,7 +88,7 @@ public partial class UserDefinedFunctions
             {
                 string queryString = "";
 
-                queryString = "Select sum(" + QuoteIdentifier(varName) + ")  from " + tableName;
+                queryString = "Select sum(cast(" + QuoteIdentifier(varName) + " as float))  from " + tableName;
                 queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
                 queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
 
@@ -139,7 +138,7 @@ public partial class UserDefinedFunctions
                 
                 
                 string queryString = "";
-                queryString = "Select " + QuoteIdentifier(varNameX) + "," + QuoteIdentifier(varNameY) + " from " + tableName;
+                queryString = "Select cast(" + QuoteIdentifier(varNameX) + " as float),cast(" + QuoteIdentifier(varNameY) + " as float) from " + tableName;
                 queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
                 queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + currTime.Year.ToString() + "/" + currTime.Month.ToString() + "/" + currTime.Day.ToString() + " " + currTime.Hour.ToString() + ":" + currTime.Minute.ToString() + ":" + currTime.Second.ToString() + "." + currTime.Millisecond.ToString("000") + "' ";
 
@@ -207,9 +206,9 @@ public partial class UserDefinedFunctions
             {
                 string queryString = "";
 
-                // avg over an integer column returns an integer (truncated) type, which GetDouble
-                // cannot read, so such a call returns NULL.
-                queryString = "Select avg(" + QuoteIdentifier(varName) + ")  from " + tableName;
+                // avg over an integer column returns an integer (truncated) type, so the column
+                // is cast to float first.
+                queryString = "Select avg(cast(" + QuoteIdentifier(varName) + " as float))  from " + tableName;
                 queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
                 queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
 
@@ -391,7 +390,7 @@ public partial class UserDefinedFunctions
             using (SqlConnection conn = new SqlConnection("Context connection=true;"))
             {               
                 String queryString = "";
-                queryString = "Select " + QuoteIdentifier(varNameX) + "," + QuoteIdentifier(varNameY) + " from " + tableName;
+                queryString = "Select cast(" + QuoteIdentifier(varNameX) + " as float),cast(" + QuoteIdentifier(varNameY) + " as float) from " + tableName;
                 queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
                 queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
 
@@ -451,7 +450,7 @@ public partial class UserDefinedFunctions
             {
                 
                 String queryString = "";
-                queryString = "Select " + QuoteIdentifier(varNameX) + "," + QuoteIdentifier(varNameY) + " from " + tableName;
+                queryString = "Select cast(" + QuoteIdentifier(varNameX) + " as float),cast(" + QuoteIdentifier(varNameY) + " as float) from " + tableName;
                 // Same inclusive Id window as StdevPLagN; the bounds are Id-fromN up to Id-toN.
                 queryString = queryString + " where " + QuoteIdentifier(IdFieldName) + ">=(" +(Id-fromN).ToString() + ")";
                 queryString = queryString + " and " + QuoteIdentifier(IdFieldName) + "<=(" + (Id-toN).ToString()+ ")";

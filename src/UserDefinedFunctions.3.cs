@@ -43,7 +43,7 @@ public partial class UserDefinedFunctions
         {
             string query = "";
 
-            query = "Select avg(" + varNameX + ")  from " + tableName;
+            query = "Select avg(cast(" + varNameX + " as float))  from " + tableName;
             // The window covers Id-N through Id inclusive, which is N+1 id values. Example: Id=100
             // and N=10 gives ids 90..100.
             query += " where " + IdFieldName + ">=(" + (Id - N) + ")"+" and "+IdFieldName+"<=("+Id+")"; 
@@ -64,7 +64,7 @@ public partial class UserDefinedFunctions
 
             reader.Close();
 
-            query = "Select avg(" + varNameY + ")  from " + tableName;
+            query = "Select avg(cast(" + varNameY + " as float))  from " + tableName;
             query += " where " + IdFieldName + ">=(" + (Id - N) + ")" + " and " + IdFieldName + "<=(" + Id + ")"; 
              cmd = new SqlCommand(query, conn);
             reader = cmd.ExecuteReader();
@@ -81,7 +81,7 @@ public partial class UserDefinedFunctions
             reader.Close();
 
             //знайдемо коваріацію
-            query = "Select " + varNameX + ","+ varNameY + " from " + tableName;
+            query = "Select cast(" + varNameX + " as float),cast("+ varNameY + " as float) from " + tableName;
             query += " where " + IdFieldName + ">=(" + (Id - N) + ")" + " and " + IdFieldName + "<=(" + Id + ")"; 
              cmd = new SqlCommand(query, conn);
             reader = cmd.ExecuteReader();
@@ -108,7 +108,7 @@ public partial class UserDefinedFunctions
 		catch (Exception ex)
 		{
 			// Any failure inside the query block is turned into a SQL NULL result. This includes a
-			// NULL aggregate or a non-float column.
+			// NULL aggregate.
 			return SqlDouble.Null;
 		}
     }
@@ -151,7 +151,7 @@ public partial class UserDefinedFunctions
         {
             string query = "";
 
-            query = "Select avg(" + varNameX + ")  from " + tableName;
+            query = "Select avg(cast(" + varNameX + " as float))  from " + tableName;
             // The bounds are written as literal text in year/month/day h:m:s.ms form. The fields
             // are not zero-padded but the milliseconds, written in three digits, so SQL Server has
             // to parse a value such as '2/3/4 5:6:7.008'.
@@ -192,7 +192,7 @@ public partial class UserDefinedFunctions
 
             reader.Close();
 
-            query = "Select avg(" + varNameY + ")  from " + tableName;
+            query = "Select avg(cast(" + varNameY + " as float))  from " + tableName;
             query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
             query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
              cmd = new SqlCommand(query, conn);
@@ -228,7 +228,7 @@ public partial class UserDefinedFunctions
             reader.Close();
 
             //знайдемо коваріацію
-            query = "Select " + varNameX + "," + varNameY + " from " + tableName;
+            query = "Select cast(" + varNameX + " as float),cast(" + varNameY + " as float) from " + tableName;
             query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
             query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
             cmd = new SqlCommand(query, conn);

@@ -54,7 +54,7 @@ public partial class UserDefinedFunctions
         {
             string commandStr="";
        
-            commandStr="Select avg(" + varNameX +")  from "+tableName;
+            commandStr="Select avg(cast(" + varNameX +" as float))  from "+tableName;
         commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
         commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
@@ -73,8 +73,7 @@ public partial class UserDefinedFunctions
             if (reader.HasRows)
             {
                 reader.Read();
-                // GetDouble does not convert types, so the aggregate must come back as float. Any
-                // other type throws and the result is NULL.
+                // GetDouble does not convert types, so the column is cast to float in the query.
                 xmean=(SqlDouble)reader.GetDouble(0);
             }else{
                 return 0;
@@ -101,7 +100,7 @@ public partial class UserDefinedFunctions
             
             reader.Close();//end std 1
 
-            commandStr="Select avg(" + varNameY +")  from "+tableName;
+            commandStr="Select avg(cast(" + varNameY +" as float))  from "+tableName;
         commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
         commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
@@ -139,7 +138,7 @@ public partial class UserDefinedFunctions
             
             reader.Close();//end std 2
 
-        commandStr="Select "+varNameX+","+varNameY+" from "+tableName;
+        commandStr="Select cast("+varNameX+" as float),cast("+varNameY+" as float) from "+tableName;
         commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
         commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
@@ -291,7 +290,7 @@ public partial class UserDefinedFunctions
         {
             string commandStr="";
        
-            commandStr="Select max(" + varName +")  from "+tableName;
+            commandStr="Select max(cast(" + varName +" as float))  from "+tableName;
         commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
         commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
         
@@ -429,7 +428,7 @@ public partial class UserDefinedFunctions
         {
             string commandStr="";
        
-            commandStr="Select avg(" + varNameX +")  from "+tableName;
+            commandStr="Select avg(cast(" + varNameX +" as float))  from "+tableName;
         commandStr=commandStr+ " where " + IdFieldName + ">=("+(Id-fromN).ToString()+")";
         commandStr=commandStr+ " and " + IdFieldName + "<=("+(Id-toN).ToString()+")";
 
@@ -452,7 +451,7 @@ public partial class UserDefinedFunctions
             // This reader must close before the next command runs on the context connection.
             reader.Close();
 
-        commandStr="Select avg(" + varNameY +")  from "+tableName;
+        commandStr="Select avg(cast(" + varNameY +" as float))  from "+tableName;
         commandStr=commandStr+ " where " + IdFieldName + ">=("+(Id-fromN).ToString()+")";
         commandStr=commandStr+ " and " + IdFieldName + "<=("+(Id-toN).ToString()+")";
 
@@ -471,7 +470,7 @@ public partial class UserDefinedFunctions
 
         reader.Close();
 
-        commandStr="Select "+varNameX+","+varNameY+" from "+tableName;
+        commandStr="Select cast("+varNameX+" as float),cast("+varNameY+" as float) from "+tableName;
         commandStr=commandStr+ " where " + IdFieldName + ">=("+(Id-fromN).ToString()+")";
         commandStr=commandStr+ " and " + IdFieldName + "<=("+(Id-toN).ToString()+")";
 
@@ -535,7 +534,7 @@ public partial class UserDefinedFunctions
         {
             string commandStr="";
        
-        commandStr="Select Max(" + varName +")  from "+tableName;
+        commandStr="Select Max(cast(" + varName +" as float))  from "+tableName;
         // Id is a SqlDouble, so the bounds are written as decimal text and compared with the ID
         // field by SQL Server.
         commandStr=commandStr+ " where " + IdFieldName + ">=("+(Id-N).ToString()+")";

@@ -49,7 +49,7 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                SQLsimple = "Select Max(" + QuoteIdentifier(varName) +")  from " + ResolveTableName(conn, tableName);
+                SQLsimple = "Select Max(cast(" + QuoteIdentifier(varName) +" as float))  from " + ResolveTableName(conn, tableName);
 
 
                 // The bounds are written into the text as year/month/day h:m:s.mmm with no zero
@@ -138,7 +138,7 @@ public partial class UserDefinedFunctions
                 SQLsimple = "";
                 // The rows are ordered by the time field, so the positions 1..n follow time. The
                 // time field is selected but never read.
-                SQLsimple = "Select "+ QuoteIdentifier(varName)+ "," +QuoteIdentifier(TimeFieldName)+ "  from "+ ResolveTableName(conn, tableName);
+                SQLsimple = "Select cast("+ QuoteIdentifier(varName)+ " as float)," +QuoteIdentifier(TimeFieldName)+ "  from "+ ResolveTableName(conn, tableName);
 
 
                 SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
@@ -238,7 +238,7 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                SQLsimple = "Select " + QuoteIdentifier(varNameX) + "," + QuoteIdentifier(varNameY) + " from " + ResolveTableName(conn, tableName);
+                SQLsimple = "Select cast(" + QuoteIdentifier(varNameX) + " as float),cast(" + QuoteIdentifier(varNameY) + " as float) from " + ResolveTableName(conn, tableName);
 
                 // The SqlDouble values are turned into text by ToString, so the id bounds go into
                 // the query as numbers written in the current culture's format.
@@ -336,7 +336,7 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                SQLsimple = "Select sum(" + QuoteIdentifier(varName) + ")  from " + ResolveTableName(conn, tableName);
+                SQLsimple = "Select sum(cast(" + QuoteIdentifier(varName) + " as float))  from " + ResolveTableName(conn, tableName);
 
 
                 SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - N)  + ")" ;
@@ -479,7 +479,7 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                SQLsimple = "Select " + QuoteIdentifier(varName) + " from " + ResolveTableName(conn, tableName);
+                SQLsimple = "Select cast(" + QuoteIdentifier(varName) + " as float) from " + ResolveTableName(conn, tableName);
 
 
                 SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - fromN) + ")";
@@ -565,7 +565,7 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                SQLsimple = "Select sum(" + QuoteIdentifier(varName) + ")  from " + ResolveTableName(conn, tableName);
+                SQLsimple = "Select sum(cast(" + QuoteIdentifier(varName) + " as float))  from " + ResolveTableName(conn, tableName);
 
 
                 SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - fromN) + ")";
@@ -635,7 +635,7 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                SQLsimple = "Select "+ QuoteIdentifier(varNameX) +"," +QuoteIdentifier(varNameY)+ " from "+ ResolveTableName(conn, tableName);
+                SQLsimple = "Select cast("+ QuoteIdentifier(varNameX) +" as float),cast(" +QuoteIdentifier(varNameY)+ " as float) from "+ ResolveTableName(conn, tableName);
 
 
                
@@ -804,7 +804,7 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                SQLsimple = "Select sum(" + QuoteIdentifier(varName) +")  from " + ResolveTableName(conn, tableName);
+                SQLsimple = "Select sum(cast(" + QuoteIdentifier(varName) +" as float))  from " + ResolveTableName(conn, tableName);
 
 
                 SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
@@ -880,7 +880,7 @@ public partial class UserDefinedFunctions
                 conn.Open();
 
                 SQLsimple = "";
-                SQLsimple = "Select " + QuoteIdentifier(varName) + " from " + ResolveTableName(conn, tableName);
+                SQLsimple = "Select cast(" + QuoteIdentifier(varName) + " as float) from " + ResolveTableName(conn, tableName);
 
 
                 SQLsimple = SQLsimple + " where " + QuoteIdentifier(IdFieldName) + ">=(" + (Id - N) + ")";

@@ -26,7 +26,7 @@ public partial class UserDefinedFunctions
                 string idColumn = QuoteColumn(myConnection, tableName, IdFieldName);
                 //execute SQL.
                 string s = "";
-                s = "Select Min(" + varColumn + ")  from " + tableName;
+                s = "Select Min(cast(" + varColumn + " as float))  from " + tableName;
                 s += " where " + idColumn + ">=(" + (Id - fromN).ToString() + ")";
                 s += " and " + idColumn + "<=(" + (Id - toN).ToString() + ")";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
@@ -80,7 +80,7 @@ public partial class UserDefinedFunctions
                 string timeColumn = QuoteColumn(myConnection, tableName, TimeFieldName);
                 //execute SQL for count X average.
                 string s = "";
-                s = "Select avg(" + xColumn + ")  from " + tableName;
+                s = "Select avg(cast(" + xColumn + " as float))  from " + tableName;
                 s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
                 s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
@@ -99,7 +99,7 @@ public partial class UserDefinedFunctions
                 }
                 reader.Close();
                 //execute SQL for count Y avergge.
-                s = "Select avg(" + yColumn + ")  from " + tableName;
+                s = "Select avg(cast(" + yColumn + " as float))  from " + tableName;
                 s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
                 s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
                 myCommand = new SqlCommand(s, myConnection);
@@ -117,7 +117,7 @@ public partial class UserDefinedFunctions
                 }
                 reader.Close();
                 //execute SQL.
-                s = "Select " + xColumn + "," + yColumn + " from " + tableName;
+                s = "Select cast(" + xColumn + " as float),cast(" + yColumn + " as float) from " + tableName;
                 s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
                 s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
                 myCommand = new SqlCommand(s, myConnection);
@@ -320,7 +320,7 @@ public partial class UserDefinedFunctions
                 string timeColumn = QuoteColumn(myConnection, tableName, TimeFieldName);
                 //execute SQL.
                 string s = "";
-                s = "Select " + varColumn + "," + timeColumn + " from " + tableName;
+                s = "Select cast(" + varColumn + " as float)," + timeColumn + " from " + tableName;
                 s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
                 s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString("000") + "' ";
                 s += " order by " + timeColumn;
@@ -374,7 +374,7 @@ public partial class UserDefinedFunctions
                 string idColumn = QuoteColumn(myConnection, tableName, IdFieldName);
                 //execute SQL.
                 string s = "";
-                s = "Select " + idColumn + "," + varColumn + " from " + "(select top ";
+                s = "Select " + idColumn + ",cast(" + varColumn + " as float) from " + "(select top ";
                 s += N.ToString() + " " + idColumn + "," + varColumn + "  From " + tableName + " where "; 
                 s += idColumn + "<" + Id.ToString() + " Order by " + idColumn + " desc ";
                 s += ")" + " x order by " + idColumn + " asc";
@@ -384,7 +384,7 @@ public partial class UserDefinedFunctions
                 if(reader.HasRows==true)
                 {
                     reader.Read();
-                    if (Id - N < (int)reader.GetValue(0))
+                    if (Id - N < Convert.ToDouble(reader.GetValue(0)))
                         //if X is under sampling, return Null.
                         _ret = SqlDouble.Null;
                     else

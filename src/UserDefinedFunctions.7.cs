@@ -96,7 +96,7 @@ public partial class UserDefinedFunctions
             {
 
                 cmd = "";
-                cmd = "Select min(" + varName + ")  from " + tableName;
+                cmd = "Select min(cast(" + varName + " as float))  from " + tableName;
                 cmd = cmd + " where " + TimeFieldName + ">='" + loMinTicks.Year.ToString() + "/" + loMinTicks.Month.ToString() + "/" + loMinTicks.Day.ToString() + " " + loMinTicks.Hour.ToString() + ":" + loMinTicks.Minute.ToString() + ":" + loMinTicks.Second.ToString() + "." + loMinTicks.Millisecond.ToString("000") + "' ";
                 cmd = cmd + " and " + TimeFieldName + "<='" + upMinTicks.Year.ToString() + "/" + upMinTicks.Month.ToString() + "/" + upMinTicks.Day.ToString() + " " + upMinTicks.Hour.ToString() + ":" + upMinTicks.Minute.ToString() + ":" + upMinTicks.Second.ToString() + "." + upMinTicks.Millisecond.ToString("000") + "' ";
                 con.Open();
@@ -142,7 +142,7 @@ public partial class UserDefinedFunctions
             {
 
                 cmd = "";
-                cmd = "Select Min(" + varName + ")  from " + tableName;
+                cmd = "Select Min(cast(" + varName + " as float))  from " + tableName;
                 cmd = cmd + " where " + IdFieldName + ">=(" + System.Data.SqlTypes.SqlDouble.Subtract(Id, (double)N).ToString() + ")";
                 cmd = cmd + " and " + IdFieldName + "<=(" + Id.ToString() + ")";
                 con.Open();
@@ -206,7 +206,7 @@ public partial class UserDefinedFunctions
             {
 
                 cmd = "";
-                cmd = "Select avg(" + varNameX + ")  from " + tableName;
+                cmd = "Select avg(cast(" + varNameX + " as float))  from " + tableName;
                 cmd = cmd + " where " + TimeFieldName + ">='" + minsA.Year.ToString() + "/" + minsA.Month.ToString() + "/" + minsA.Day.ToString() + " " + minsA.Hour.ToString() + ":" + minsA.Minute.ToString() + ":" + minsA.Second.ToString() + "." + minsA.Millisecond.ToString("000") + "' ";
                 cmd = cmd + " and " + TimeFieldName + "<='" + mins.Year.ToString() + "/" + mins.Month.ToString() + "/" + mins.Day.ToString() + " " + mins.Hour.ToString() + ":" + mins.Minute.ToString() + ":" + mins.Second.ToString() + "." + mins.Millisecond.ToString("000") + "' ";
                 con.Open();
@@ -225,7 +225,7 @@ public partial class UserDefinedFunctions
                 theReader.Close();
 
                 cmd = "";
-                cmd = "Select avg(" + varNameY + ")  from " + tableName;
+                cmd = "Select avg(cast(" + varNameY + " as float))  from " + tableName;
                 cmd = cmd + " where " + TimeFieldName + ">='" + minsA.Year.ToString() + "/" + minsA.Month.ToString() + "/" + minsA.Day.ToString() + " " + minsA.Hour.ToString() + ":" + minsA.Minute.ToString() + ":" + minsA.Second.ToString() + "." + minsA.Millisecond.ToString("000") + "' ";
                 cmd = cmd + " and " + TimeFieldName + "<='" + mins.Year.ToString() + "/" + mins.Month.ToString() + "/" + mins.Day.ToString() + " " + mins.Hour.ToString() + ":" + mins.Minute.ToString() + ":" + mins.Second.ToString() + "." + mins.Millisecond.ToString("000") + "' ";
                 theCmd = new SqlCommand(cmd, con);
@@ -241,7 +241,7 @@ public partial class UserDefinedFunctions
                 }
                 theReader.Close();
 
-                cmd = "Select " + varNameX + "," + varNameY + " from " + tableName;
+                cmd = "Select cast(" + varNameX + " as float),cast(" + varNameY + " as float) from " + tableName;
                 cmd = cmd + " where " + TimeFieldName + ">='" + minsA.Year.ToString() + "/" + minsA.Month.ToString() + "/" + minsA.Day.ToString() + " " + minsA.Hour.ToString() + ":" + minsA.Minute.ToString() + ":" + minsA.Second.ToString() + "." + minsA.Millisecond.ToString("000") + "' ";
                 cmd = cmd + " and " + TimeFieldName + "<='" + mins.Year.ToString() + "/" + mins.Month.ToString() + "/" + mins.Day.ToString() + " " + mins.Hour.ToString() + ":" + mins.Minute.ToString() + ":" + mins.Second.ToString() + "." + mins.Millisecond.ToString("000") + "' ";
                 theCmd = new SqlCommand(cmd, con);
@@ -302,7 +302,7 @@ public partial class UserDefinedFunctions
             {
 
                 cmd = "";
-                cmd = "Select avg(" + varNameX + ")  from " + tableName;
+                cmd = "Select avg(cast(" + varNameX + " as float))  from " + tableName;
                 cmd = cmd + " where " + IdFieldName + ">=(" + System.Data.SqlTypes.SqlDouble.Subtract(Id, (double)N).ToString() + ")";
                 cmd = cmd + " and " + IdFieldName + "<=(" + Id.ToString() + ")";
                 con.Open();
@@ -339,7 +339,7 @@ public partial class UserDefinedFunctions
                 theReader.Close();
 
                 cmd = "";
-                cmd = "Select avg(" + varNameY + ")  from " + tableName;
+                cmd = "Select avg(cast(" + varNameY + " as float))  from " + tableName;
                 cmd = cmd + " where " + IdFieldName + ">=(" + System.Data.SqlTypes.SqlDouble.Subtract(Id, (double)N).ToString() + ")";
                 cmd = cmd + " and " + IdFieldName + "<=(" + Id.ToString() + ")";
                 theCmd = new SqlCommand(cmd, con);
@@ -374,7 +374,7 @@ public partial class UserDefinedFunctions
 
                 theReader.Close();
 
-                cmd = "Select " + varNameX + "," + varNameY + " from " + tableName;
+                cmd = "Select cast(" + varNameX + " as float),cast(" + varNameY + " as float) from " + tableName;
                 cmd = cmd + " where " + IdFieldName + ">=(" + System.Data.SqlTypes.SqlDouble.Subtract(Id, (double)N).ToString() + ")";
                 cmd = cmd + " and " + IdFieldName + "<=(" + Id.ToString() + ")";
                 theCmd = new SqlCommand(cmd, con);

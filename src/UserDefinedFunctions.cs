@@ -24,7 +24,7 @@ public partial class UserDefinedFunctions
 
                 String Sql;
                 Sql = "";
-                Sql = "Select Max(" + varName + ")  from " + tableName;
+                Sql = "Select Max(cast(" + varName + " as float))  from " + tableName;
                 Sql = Sql + " where " + IdFieldName + ">=(" + (Id - fromN).ToString() + ")";
                 Sql = Sql + " and " + IdFieldName + "<=(" + (Id - toN).ToString() + ")";
 
@@ -76,7 +76,7 @@ public partial class UserDefinedFunctions
 
                 String Sql;
                 Sql = "";
-                Sql = "Select avg(" + varName + ")  from " + tableName;
+                Sql = "Select avg(cast(" + varName + " as float))  from " + tableName;
                 Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
                 Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString("000") + "' ";
 
@@ -227,7 +227,7 @@ public partial class UserDefinedFunctions
 
                 String Sql;
                 Sql = "";
-                Sql = "Select Min(" + varName + ")  from " + tableName;
+                Sql = "Select Min(cast(" + varName + " as float))  from " + tableName;
                 Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
                 Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString("000") + "' ";
 
@@ -285,7 +285,7 @@ public partial class UserDefinedFunctions
                 String Sql;
 
                 Sql = "";
-                Sql = "Select avg(" + varNameX + ")  from " + tableName;
+                Sql = "Select avg(cast(" + varNameX + " as float))  from " + tableName;
                 Sql = Sql + " where " + IdFieldName + ">=(" + (Id - fromN) + ")";
                 Sql = Sql + " and " + IdFieldName + "<=(" + (Id - toN) + ")";
 
@@ -316,7 +316,7 @@ public partial class UserDefinedFunctions
                 else return 0;
                 Record.Close();
 
-                Sql = "Select avg(" + varNameY + ")  from " + tableName;
+                Sql = "Select avg(cast(" + varNameY + " as float))  from " + tableName;
                 Sql = Sql + " where " + IdFieldName + ">=(" + (Id - fromN) + ")";
                 Sql = Sql + " and " + IdFieldName + "<=(" + (Id - toN) + ")";
 
@@ -348,7 +348,7 @@ public partial class UserDefinedFunctions
 
 
 
-                Sql = "Select " + varNameX + "," + varNameY + " from " + tableName;
+                Sql = "Select cast(" + varNameX + " as float),cast(" + varNameY + " as float) from " + tableName;
                 Sql = Sql + " where " + IdFieldName + ">=(" + (Id - fromN) + ")";
                 Sql = Sql + " and " + IdFieldName + "<=(" + (Id - toN) + ")";
 
@@ -403,7 +403,7 @@ public partial class UserDefinedFunctions
 
                 String Sql;
                 Sql = "";
-                Sql = "Select Avg(" + varName + ")  from " + tableName;
+                Sql = "Select Avg(cast(" + varName + " as float))  from " + tableName;
                 Sql = Sql + " where " + IdFieldName + ">(" + (Id - N).ToString() + ")";
                 Sql = Sql + " and " + IdFieldName + "<=(" + Id.ToString() + ")";
 
@@ -543,7 +543,7 @@ public partial class UserDefinedFunctions
 
                 String Sql;
                 Sql = "";
-                Sql = "Select avg(" + varName + ")  from " + tableName;
+                Sql = "Select avg(cast(" + varName + " as float))  from " + tableName;
                 Sql = Sql + " where " + IdFieldName + ">=(" + (Id - fromN).ToString() + ")";
                 Sql = Sql + " and " + IdFieldName + "<=(" + (Id - toN).ToString() + ")";
 

@@ -21,10 +21,15 @@ namespace System.Data.SqlClient
             return reader.Read();
         }
 
-        // Like SqlDataReader, the typed getters throw on NULL.
+        // Like SqlDataReader, the typed getters throw on NULL, and GetDouble converts nothing: an
+        // integer throws too.
         public double GetDouble(int i)
         {
             ThrowIfNull(i);
+            if (reader.GetFieldType(i) != typeof(double))
+            {
+                throw new InvalidCastException();
+            }
             return reader.GetDouble(i);
         }
 

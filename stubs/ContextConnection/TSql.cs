@@ -139,6 +139,10 @@ namespace System.Data.SqlClient
             connection.CreateAggregate<double?, Moments, double?>("stdevp", Moments.Empty, Moments.Add, m => m.Count > 0 ? Math.Sqrt(m.Squares / m.Count) : (double?)null);
             connection.CreateAggregate<double?, Moments, double?>("var", Moments.Empty, Moments.Add, m => m.Count > 1 ? m.Squares / (m.Count - 1) : (double?)null);
             connection.CreateAggregate<double?, Moments, double?>("varp", Moments.Empty, Moments.Add, m => m.Count > 0 ? m.Squares / m.Count : (double?)null);
+            // AVG of integers is an integer, truncated, as SQL Server gives it.
+            connection.CreateAggregate<object, (long Count, double Sum, bool Integers), object>("avg", (0, 0, true),
+                (a, value) => value == null || value is DBNull ? a : (a.Count + 1, a.Sum + Convert.ToDouble(value, CultureInfo.InvariantCulture), a.Integers && value is long),
+                a => a.Count == 0 ? null : a.Integers ? (long)(a.Sum / a.Count) : (object)(a.Sum / a.Count));
 
             connection.CreateFunction("db_name", () => "main");
             connection.CreateFunction("db_id", (string name) => DatabaseId(connection, name));

@@ -21,7 +21,7 @@ public sealed class Data1Fixture : IDisposable
 
     /// <summary>
     /// Writes rows 1..count of Data1 to a new SQLite file, last row first, and returns its path.
-    /// "y value" holds y again under a name that needs brackets.
+    /// y is an integer column, and "y value" holds y again under a name that needs brackets.
     /// </summary>
     public static string Create(int count, Func<int, DateTime> time, Func<int, double> x, Func<int, double> y)
     {
@@ -32,7 +32,7 @@ public sealed class Data1Fixture : IDisposable
             using (SqliteTransaction transaction = connection.BeginTransaction())
             using (SqliteCommand command = connection.CreateCommand())
             {
-                command.CommandText = "create table Data1 (id int, time datetime, x float, y float, [y value] float)";
+                command.CommandText = "create table Data1 (id int, time datetime, x float, y int, [y value] int)";
                 command.ExecuteNonQuery();
                 command.CommandText = "insert into Data1 values (@id, @time, @x, @y, @y)";
                 for (int i = count - 1; i >= 0; i--)
