@@ -37,16 +37,17 @@ public partial class UserDefinedFunctions
                 // an empty window. The empty case therefore reaches GetDouble on a NULL, throws,
                 // and the catch returns NULL.
                 queryString = "Select VarP(" + QuoteIdentifier(varName) + ")  from " + tableName;//VarP calculates the variance of the population, not the sample
-                // The window bounds are written as 'yyyy/M/d H:m:s.fff'-style literals, the milliseconds in
-                // three digits, and SQL Server parses them under the session's date settings. Both
-                // bounds are inclusive. Example: theTime 10:30 and N 15 select rows from 10:15
-                // through 10:30.
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + currTime.Year.ToString() + "/" + currTime.Month.ToString() + "/" + currTime.Day.ToString() + " " + currTime.Hour.ToString() + ":" + currTime.Minute.ToString() + ":" + currTime.Second.ToString() + "." + currTime.Millisecond.ToString("000") + "' ";
+                // The window bounds are passed as datetime parameters, so the session's date
+                // settings don't touch them. Both bounds are inclusive. Example: theTime 10:30 and
+                // N 15 select rows from 10:15 through 10:30.
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
 
                 conn.Open();
                 SqlCommand cmd = new SqlCommand(queryString, conn);
+                cmd.Parameters.AddWithValue("@from", FromTime);
+                cmd.Parameters.AddWithValue("@to", currTime);
                 SqlDataReader reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {
@@ -89,12 +90,14 @@ public partial class UserDefinedFunctions
                 string queryString = "";
 
                 queryString = "Select sum(cast(" + QuoteIdentifier(varName) + " as float))  from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
 
                 conn.Open();
                 SqlCommand cmd = new SqlCommand(queryString, conn);
+                cmd.Parameters.AddWithValue("@from", FromTime);
+                cmd.Parameters.AddWithValue("@to", ToTime);
                 SqlDataReader reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {
@@ -139,11 +142,13 @@ public partial class UserDefinedFunctions
                 
                 string queryString = "";
                 queryString = "Select cast(" + QuoteIdentifier(varNameX) + " as float),cast(" + QuoteIdentifier(varNameY) + " as float) from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + currTime.Year.ToString() + "/" + currTime.Month.ToString() + "/" + currTime.Day.ToString() + " " + currTime.Hour.ToString() + ":" + currTime.Minute.ToString() + ":" + currTime.Second.ToString() + "." + currTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
                 conn.Open();
                 SqlCommand cmd = new SqlCommand(queryString, conn);
+                cmd.Parameters.AddWithValue("@from", FromTime);
+                cmd.Parameters.AddWithValue("@to", currTime);
                 SqlDataReader reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {
@@ -209,12 +214,14 @@ public partial class UserDefinedFunctions
                 // avg over an integer column returns an integer (truncated) type, so the column
                 // is cast to float first.
                 queryString = "Select avg(cast(" + QuoteIdentifier(varName) + " as float))  from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
 
                 conn.Open();
                 SqlCommand cmd = new SqlCommand(queryString, conn);
+                cmd.Parameters.AddWithValue("@from", FromTime);
+                cmd.Parameters.AddWithValue("@to", ToTime);
                 SqlDataReader reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {
@@ -257,12 +264,14 @@ public partial class UserDefinedFunctions
                 // population VarP. A window with a single row gives NULL, and the call returns
                 // NULL.
                 queryString = "Select var(" + QuoteIdentifier(varName) + ")  from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
 
                 conn.Open();
                 SqlCommand cmd = new SqlCommand(queryString, conn);
+                cmd.Parameters.AddWithValue("@from", FromTime);
+                cmd.Parameters.AddWithValue("@to", ToTime);
                 SqlDataReader reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {
@@ -391,11 +400,13 @@ public partial class UserDefinedFunctions
             {               
                 String queryString = "";
                 queryString = "Select cast(" + QuoteIdentifier(varNameX) + " as float),cast(" + QuoteIdentifier(varNameY) + " as float) from " + tableName;
-                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
-                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<='" + ToTime.Year.ToString() + "/" + ToTime.Month.ToString() + "/" + ToTime.Day.ToString() + " " + ToTime.Hour.ToString() + ":" + ToTime.Minute.ToString() + ":" + ToTime.Second.ToString() + "." + ToTime.Millisecond.ToString("000") + "' ";
+                queryString = queryString + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
+                queryString = queryString + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
                 conn.Open();
                 SqlCommand cmd = new SqlCommand(queryString, conn);
+                cmd.Parameters.AddWithValue("@from", FromTime);
+                cmd.Parameters.AddWithValue("@to", ToTime);
                 SqlDataReader reader = cmd.ExecuteReader();
                 if (reader.HasRows)
                 {

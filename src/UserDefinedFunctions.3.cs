@@ -152,13 +152,13 @@ public partial class UserDefinedFunctions
             string query = "";
 
             query = "Select avg(cast(" + varNameX + " as float))  from " + tableName;
-            // The bounds are written as literal text in year/month/day h:m:s.ms form. The fields
-            // are not zero-padded but the milliseconds, written in three digits, so SQL Server has
-            // to parse a value such as '2/3/4 5:6:7.008'.
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
+            // The bounds are passed as datetime parameters, so no date text is parsed.
+            query += " where " + TimeFieldName + ">=@from ";
+            query += " and " + TimeFieldName + "<=@to ";
 
 			SqlCommand cmd = new SqlCommand(query, conn);
+            cmd.Parameters.AddWithValue("@from", theTime1);
+            cmd.Parameters.AddWithValue("@to", theTime2);
             conn.Open();
             SqlDataReader reader = cmd.ExecuteReader();
             if (reader.HasRows)
@@ -176,9 +176,11 @@ public partial class UserDefinedFunctions
             query = "";
             // The standard deviation is computed over the same time window as the mean just above.
             query = "Select stdev(" + varNameX + ")  from " + tableName;
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
+            query += " where " + TimeFieldName + ">=@from ";
+            query += " and " + TimeFieldName + "<=@to ";
 			cmd = new SqlCommand(query, conn);
+            cmd.Parameters.AddWithValue("@from", theTime1);
+            cmd.Parameters.AddWithValue("@to", theTime2);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
             {
@@ -193,9 +195,11 @@ public partial class UserDefinedFunctions
             reader.Close();
 
             query = "Select avg(cast(" + varNameY + " as float))  from " + tableName;
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
+            query += " where " + TimeFieldName + ">=@from ";
+            query += " and " + TimeFieldName + "<=@to ";
              cmd = new SqlCommand(query, conn);
+            cmd.Parameters.AddWithValue("@from", theTime1);
+            cmd.Parameters.AddWithValue("@to", theTime2);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
             {
@@ -211,9 +215,11 @@ public partial class UserDefinedFunctions
 
             query = "";
             query = "Select stdev(" + varNameY + ")  from " + tableName;
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
+            query += " where " + TimeFieldName + ">=@from ";
+            query += " and " + TimeFieldName + "<=@to ";
              cmd = new SqlCommand(query, conn);
+            cmd.Parameters.AddWithValue("@from", theTime1);
+            cmd.Parameters.AddWithValue("@to", theTime2);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
             {
@@ -229,9 +235,11 @@ public partial class UserDefinedFunctions
 
             //знайдемо коваріацію
             query = "Select cast(" + varNameX + " as float),cast(" + varNameY + " as float) from " + tableName;
-            query += " where " + TimeFieldName + ">='" + theTime1.Year + "/" + theTime1.Month + "/" + theTime1.Day + " " + theTime1.Hour + ":" + theTime1.Minute + ":" + theTime1.Second + "." + theTime1.Millisecond.ToString("000") + "' ";
-            query += " and " + TimeFieldName + "<='" + theTime2.Year + "/" + theTime2.Month + "/" + theTime2.Day + " " + theTime2.Hour + ":" + theTime2.Minute + ":" + theTime2.Second + "." + theTime2.Millisecond.ToString("000") + "' ";
+            query += " where " + TimeFieldName + ">=@from ";
+            query += " and " + TimeFieldName + "<=@to ";
             cmd = new SqlCommand(query, conn);
+            cmd.Parameters.AddWithValue("@from", theTime1);
+            cmd.Parameters.AddWithValue("@to", theTime2);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
             {

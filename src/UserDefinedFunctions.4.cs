@@ -34,8 +34,8 @@ public partial class UserDefinedFunctions
         varNameX=QuoteName(varNameX);
         varNameY=QuoteName(varNameY);
         TimeFieldName=QuoteName(TimeFieldName);
-        // Copying only the ticks gives a DateTime with an unspecified Kind. The bounds are written
-        // from their calendar fields, so no time zone conversion applies.
+        // Copying only the ticks gives a DateTime with an unspecified Kind. The bounds are passed
+        // as they are, so no time zone conversion applies.
         DateTime time2=new DateTime(theTime.Ticks);
 
         // The window end is the smaller offset. With theTime 12:00, fromMinutesAgo 60 and
@@ -55,14 +55,16 @@ public partial class UserDefinedFunctions
             string commandStr="";
        
             commandStr="Select avg(cast(" + varNameX +" as float))  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">=@from ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<=@to ";
         
 
 
             outerConnection.Open();
 
             SqlCommand command = new SqlCommand(commandStr, outerConnection);
+            command.Parameters.AddWithValue("@from", lowerBoundTime);
+            command.Parameters.AddWithValue("@to", upperBoundTime);
             SqlDataReader reader;
 
             reader = command.ExecuteReader();
@@ -84,10 +86,12 @@ public partial class UserDefinedFunctions
             commandStr="";
        
             commandStr="Select stdev(" + varNameX +")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">=@from ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<=@to ";
         
             command = new SqlCommand(commandStr, outerConnection);
+            command.Parameters.AddWithValue("@from", lowerBoundTime);
+            command.Parameters.AddWithValue("@to", upperBoundTime);
             reader = command.ExecuteReader();
 
             if (reader.HasRows)
@@ -101,11 +105,13 @@ public partial class UserDefinedFunctions
             reader.Close();//end std 1
 
             commandStr="Select avg(cast(" + varNameY +" as float))  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">=@from ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<=@to ";
         
 
             command = new SqlCommand(commandStr, outerConnection);
+            command.Parameters.AddWithValue("@from", lowerBoundTime);
+            command.Parameters.AddWithValue("@to", upperBoundTime);
             reader = command.ExecuteReader();
 
 
@@ -122,10 +128,12 @@ public partial class UserDefinedFunctions
             commandStr="";
        
             commandStr="Select stdev(" + varNameY +")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">=@from ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<=@to ";
         
             command = new SqlCommand(commandStr, outerConnection);
+            command.Parameters.AddWithValue("@from", lowerBoundTime);
+            command.Parameters.AddWithValue("@to", upperBoundTime);
             reader = command.ExecuteReader();
 
             if (reader.HasRows)
@@ -139,11 +147,13 @@ public partial class UserDefinedFunctions
             reader.Close();//end std 2
 
         commandStr="Select cast("+varNameX+" as float),cast("+varNameY+" as float) from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">=@from ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<=@to ";
         
 
             command = new SqlCommand(commandStr, outerConnection);
+            command.Parameters.AddWithValue("@from", lowerBoundTime);
+            command.Parameters.AddWithValue("@to", upperBoundTime);
             reader = command.ExecuteReader();
 
 
@@ -291,8 +301,8 @@ public partial class UserDefinedFunctions
             string commandStr="";
        
             commandStr="Select max(cast(" + varName +" as float))  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ upperBoundTime.Year.ToString()+"/"+ upperBoundTime.Month.ToString()+"/"+ upperBoundTime.Day.ToString()+" "+ upperBoundTime.Hour.ToString()+":"+ upperBoundTime.Minute.ToString()+":"+ upperBoundTime.Second.ToString()+"."+upperBoundTime.Millisecond.ToString("000")+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">=@from ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<=@to ";
         
 
 
@@ -300,6 +310,8 @@ public partial class UserDefinedFunctions
             outerConnection.Open();
 
             SqlCommand command = new SqlCommand(commandStr, outerConnection);
+            command.Parameters.AddWithValue("@from", lowerBoundTime);
+            command.Parameters.AddWithValue("@to", upperBoundTime);
             SqlDataReader reader;
 
             reader = command.ExecuteReader();
@@ -362,13 +374,15 @@ public partial class UserDefinedFunctions
             string commandStr="";
        
         commandStr="Select Var("+varName+")  from "+tableName;
-        commandStr=commandStr+ " where " + TimeFieldName + ">='"+ lowerBoundTime.Year.ToString()+"/"+ lowerBoundTime.Month.ToString()+"/"+ lowerBoundTime.Day.ToString()+" "+ lowerBoundTime.Hour.ToString()+":"+ lowerBoundTime.Minute.ToString()+":"+lowerBoundTime.Second.ToString()+"."+lowerBoundTime.Millisecond.ToString("000")+"' ";        
-        commandStr=commandStr+ " and " + TimeFieldName + "<='"+ time2.Year.ToString()+"/"+ time2.Month.ToString()+"/"+ time2.Day.ToString()+" "+ time2.Hour.ToString()+":"+ time2.Minute.ToString()+":"+ time2.Second.ToString()+"."+time2.Millisecond.ToString("000")+"' ";
+        commandStr=commandStr+ " where " + TimeFieldName + ">=@from ";        
+        commandStr=commandStr+ " and " + TimeFieldName + "<=@to ";
 
 
             outerConnection.Open();
 
             SqlCommand command = new SqlCommand(commandStr, outerConnection);
+            command.Parameters.AddWithValue("@from", lowerBoundTime);
+            command.Parameters.AddWithValue("@to", time2);
             SqlDataReader reader;
 
             reader = command.ExecuteReader();

@@ -52,20 +52,17 @@ public partial class UserDefinedFunctions
                 SQLsimple = "Select Max(cast(" + QuoteIdentifier(varName) +" as float))  from " + ResolveTableName(conn, tableName);
 
 
-                // The bounds are written into the text as year/month/day h:m:s.mmm with no zero
-                // padding except milliseconds. For example 2:05:07.040 on the 3rd of March is
-                // written as 2/3 ... 2:5:7.040 in that order. How SQL Server reads the literal
-                // depends on the session's date format.
-                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
-                    " " + startTime.Hour.ToString() + ":" + startTime.Minute.ToString() + ":" + startTime.Second.ToString() + "." + startTime.Millisecond.ToString("000") +
-                    "' ";
+                // The bounds are passed as datetime parameters, so the session's date format
+                // doesn't change how they are read.
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
 
 
-                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + myTime.Year.ToString() + "/" + myTime.Month.ToString() + "/" + myTime.Day.ToString() +
-                    " " + myTime.Hour.ToString() + ":" + myTime.Minute.ToString() + ":" + myTime.Second.ToString() +"." + myTime.Millisecond.ToString("000") + "' ";
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
 
                 SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                cmd.Parameters.AddWithValue("@from", startTime);
+                cmd.Parameters.AddWithValue("@to", myTime);
                 SqlDataReader sqlReader = cmd.ExecuteReader();
 
                 // An aggregate without GROUP BY always returns one row, so HasRows is true even
@@ -141,17 +138,16 @@ public partial class UserDefinedFunctions
                 SQLsimple = "Select cast("+ QuoteIdentifier(varName)+ " as float)," +QuoteIdentifier(TimeFieldName)+ "  from "+ ResolveTableName(conn, tableName);
 
 
-                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
-                    " " + startTime.Hour.ToString() + ":" + startTime.Minute.ToString() + ":" + startTime.Second.ToString() + "." + startTime.Millisecond.ToString("000") +
-                    "' ";
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
 
 
-                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + myTime.Year.ToString() + "/" + myTime.Month.ToString() + "/" + myTime.Day.ToString() +
-                    " " + myTime.Hour.ToString() + ":" + myTime.Minute.ToString() + ":" + myTime.Second.ToString() + "." + myTime.Millisecond.ToString("000") + "' ";
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
                 SQLsimple = SQLsimple + " order by " + QuoteIdentifier(TimeFieldName);
 
 
                 SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                cmd.Parameters.AddWithValue("@from", startTime);
+                cmd.Parameters.AddWithValue("@to", myTime);
                 SqlDataReader sqlReader = cmd.ExecuteReader();
 
                 if (sqlReader.HasRows)
@@ -734,16 +730,15 @@ public partial class UserDefinedFunctions
                 SQLsimple = "Select varP(" + QuoteIdentifier(varName) +")  from " + ResolveTableName(conn, tableName);
 
 
-                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + endTime.Year.ToString() + "/" + endTime.Month.ToString() + "/" + endTime.Day.ToString() +
-                    " " + endTime.Hour.ToString() + ":" + endTime.Minute.ToString() + ":" + endTime.Second.ToString() + "." + endTime.Millisecond.ToString("000") +
-                    "' ";
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
 
 
-                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
-                    " " + startTime.Hour.ToString() + ":" + startTime.Minute.ToString() + ":" + startTime.Second.ToString() + "." + startTime.Millisecond.ToString("000") + "' ";
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
 
                 SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                cmd.Parameters.AddWithValue("@from", endTime);
+                cmd.Parameters.AddWithValue("@to", startTime);
                 SqlDataReader sqlReader = cmd.ExecuteReader();
 
                 if (sqlReader.HasRows)
@@ -807,16 +802,15 @@ public partial class UserDefinedFunctions
                 SQLsimple = "Select sum(cast(" + QuoteIdentifier(varName) +" as float))  from " + ResolveTableName(conn, tableName);
 
 
-                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">='" + startTime.Year.ToString() + "/" + startTime.Month.ToString() + "/" + startTime.Day.ToString() +
-                    " " + startTime.Hour.ToString() + ":" + startTime.Minute.ToString() + ":" + startTime.Second.ToString() + "." + startTime.Millisecond.ToString("000") +
-                    "' ";
+                SQLsimple = SQLsimple + " where " + QuoteIdentifier(TimeFieldName) + ">=@from ";
 
 
-                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<='" + myTime.Year.ToString() + "/" + myTime.Month.ToString() + "/" + myTime.Day.ToString() +
-                    " " + myTime.Hour.ToString() + ":" + myTime.Minute.ToString() + ":" + myTime.Second.ToString() + "." + myTime.Millisecond.ToString("000") + "' ";
+                SQLsimple = SQLsimple + " and " + QuoteIdentifier(TimeFieldName) + "<=@to ";
 
 
                 SqlCommand cmd = new SqlCommand(SQLsimple, conn);
+                cmd.Parameters.AddWithValue("@from", startTime);
+                cmd.Parameters.AddWithValue("@to", myTime);
                 SqlDataReader sqlReader = cmd.ExecuteReader();
 
                 if (sqlReader.HasRows)

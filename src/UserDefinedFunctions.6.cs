@@ -81,9 +81,11 @@ public partial class UserDefinedFunctions
                 //execute SQL for count X average.
                 string s = "";
                 s = "Select avg(cast(" + xColumn + " as float))  from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
-                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
+                s += " where " + timeColumn + ">=@from ";
+                s += " and " + timeColumn + "<=@to ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
+                myCommand.Parameters.AddWithValue("@from", fromtime);
+                myCommand.Parameters.AddWithValue("@to", theTime1);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader();
                 {
@@ -100,9 +102,11 @@ public partial class UserDefinedFunctions
                 reader.Close();
                 //execute SQL for count Y avergge.
                 s = "Select avg(cast(" + yColumn + " as float))  from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
-                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
+                s += " where " + timeColumn + ">=@from ";
+                s += " and " + timeColumn + "<=@to ";
                 myCommand = new SqlCommand(s, myConnection);
+                myCommand.Parameters.AddWithValue("@from", fromtime);
+                myCommand.Parameters.AddWithValue("@to", theTime1);
                 reader = myCommand.ExecuteReader();
                 {
                     if (reader.HasRows == true)
@@ -118,9 +122,11 @@ public partial class UserDefinedFunctions
                 reader.Close();
                 //execute SQL.
                 s = "Select cast(" + xColumn + " as float),cast(" + yColumn + " as float) from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
-                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
+                s += " where " + timeColumn + ">=@from ";
+                s += " and " + timeColumn + "<=@to ";
                 myCommand = new SqlCommand(s, myConnection);
+                myCommand.Parameters.AddWithValue("@from", fromtime);
+                myCommand.Parameters.AddWithValue("@to", theTime1);
                 reader = myCommand.ExecuteReader();
                 {
                     if (reader.HasRows == true)
@@ -218,9 +224,11 @@ public partial class UserDefinedFunctions
                 //execute SQL.
                 string s = "";
                 s = "Select stdev(" + varColumn + ")  from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
-                s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString("000") + "' ";
+                s += " where " + timeColumn + ">=@from ";
+                s += " and " + timeColumn + "<=@to ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
+                myCommand.Parameters.AddWithValue("@from", fromtime);
+                myCommand.Parameters.AddWithValue("@to", totime);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader();
                 {
@@ -321,10 +329,12 @@ public partial class UserDefinedFunctions
                 //execute SQL.
                 string s = "";
                 s = "Select cast(" + varColumn + " as float)," + timeColumn + " from " + tableName;
-                s += " where " + timeColumn + ">='" + fromtime.Year.ToString() + "/" + fromtime.Month.ToString() + "/" + fromtime.Day.ToString() + " " + fromtime.Hour.ToString() + ":" + fromtime.Minute.ToString() + ":" + fromtime.Second.ToString() + "." + fromtime.Millisecond.ToString("000") + "' ";
-                s += " and " + timeColumn + "<='" + totime.Year.ToString() + "/" + totime.Month.ToString() + "/" + totime.Day.ToString() + " " + totime.Hour.ToString() + ":" + totime.Minute.ToString() + ":" + totime.Second.ToString() + "." + totime.Millisecond.ToString("000") + "' ";
+                s += " where " + timeColumn + ">=@from ";
+                s += " and " + timeColumn + "<=@to ";
                 s += " order by " + timeColumn;
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
+                myCommand.Parameters.AddWithValue("@from", fromtime);
+                myCommand.Parameters.AddWithValue("@to", totime);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader(); //execute SQL
                 if (reader.HasRows == true)
@@ -427,9 +437,11 @@ public partial class UserDefinedFunctions
                 //execute SQL for count.
                 string s = "";
                 s = "Select Count(*)  from " + tableName;
-                s += " where " + timeColumn + ">='" + fromTime.Year.ToString() + "/" + fromTime.Month.ToString() + "/" + fromTime.Day.ToString() + " " + fromTime.Hour.ToString() + ":" + fromTime.Minute.ToString() + ":" + fromTime.Second.ToString() + "." + fromTime.Millisecond.ToString("000") + "' ";
-                s += " and " + timeColumn + "<='" + toTime.Year.ToString() + "/" + toTime.Month.ToString() + "/" + toTime.Day.ToString() + " " + toTime.Hour.ToString() + ":" + toTime.Minute.ToString() + ":" + toTime.Second.ToString() + "." + toTime.Millisecond.ToString("000") + "' ";
+                s += " where " + timeColumn + ">=@from ";
+                s += " and " + timeColumn + "<=@to ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
+                myCommand.Parameters.AddWithValue("@from", fromTime);
+                myCommand.Parameters.AddWithValue("@to", toTime);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader();
                 {
@@ -474,9 +486,11 @@ public partial class UserDefinedFunctions
                 //execute SQL for count.
                 string s = "";
                 s = "Select Count(*) from " + tableName;
-                s += " where " + timeColumn + ">='" + FromTime.Year.ToString() + "/" + FromTime.Month.ToString() + "/" + FromTime.Day.ToString() + " " + FromTime.Hour.ToString() + ":" + FromTime.Minute.ToString() + ":" + FromTime.Second.ToString() + "." + FromTime.Millisecond.ToString("000") + "' ";
-                s += " and " + timeColumn + "<='" + theTime1.Year.ToString() + "/" + theTime1.Month.ToString() + "/" + theTime1.Day.ToString() + " " + theTime1.Hour.ToString() + ":" + theTime1.Minute.ToString() + ":" + theTime1.Second.ToString() + "." + theTime1.Millisecond.ToString("000") + "' ";
+                s += " where " + timeColumn + ">=@from ";
+                s += " and " + timeColumn + "<=@to ";
                 SqlCommand myCommand = new SqlCommand(s, myConnection);
+                myCommand.Parameters.AddWithValue("@from", FromTime);
+                myCommand.Parameters.AddWithValue("@to", theTime1);
                 SqlDataReader reader;
                 reader = myCommand.ExecuteReader();
                 {

@@ -40,10 +40,12 @@ public partial class UserDefinedFunctions
 
                 cmd = "";
                 cmd = "Select Stdevp(" + varName + ")  from " + tableName;
-                cmd = cmd + " where " + TimeFieldName + ">='" + mins.Year.ToString() + "/" + mins.Month.ToString() + "/" + mins.Day.ToString() + " " + mins.Hour.ToString() + ":" + mins.Minute.ToString() + ":" + mins.Second.ToString() + "." + mins.Millisecond.ToString("000") + "' ";
-                cmd = cmd + " and " + TimeFieldName + "<='" + nowTicks.Year.ToString() + "/" + nowTicks.Month.ToString() + "/" + nowTicks.Day.ToString() + " " + nowTicks.Hour.ToString() + ":" + nowTicks.Minute.ToString() + ":" + nowTicks.Second.ToString() + "." + nowTicks.Millisecond.ToString("000") + "' ";
+                cmd = cmd + " where " + TimeFieldName + ">=@from ";
+                cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 con.Open();
                 SqlCommand theCmd = new SqlCommand(cmd, con);
+                theCmd.Parameters.AddWithValue("@from", mins);
+                theCmd.Parameters.AddWithValue("@to", nowTicks);
                 SqlDataReader theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
                 {
@@ -97,10 +99,12 @@ public partial class UserDefinedFunctions
 
                 cmd = "";
                 cmd = "Select min(cast(" + varName + " as float))  from " + tableName;
-                cmd = cmd + " where " + TimeFieldName + ">='" + loMinTicks.Year.ToString() + "/" + loMinTicks.Month.ToString() + "/" + loMinTicks.Day.ToString() + " " + loMinTicks.Hour.ToString() + ":" + loMinTicks.Minute.ToString() + ":" + loMinTicks.Second.ToString() + "." + loMinTicks.Millisecond.ToString("000") + "' ";
-                cmd = cmd + " and " + TimeFieldName + "<='" + upMinTicks.Year.ToString() + "/" + upMinTicks.Month.ToString() + "/" + upMinTicks.Day.ToString() + " " + upMinTicks.Hour.ToString() + ":" + upMinTicks.Minute.ToString() + ":" + upMinTicks.Second.ToString() + "." + upMinTicks.Millisecond.ToString("000") + "' ";
+                cmd = cmd + " where " + TimeFieldName + ">=@from ";
+                cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 con.Open();
                 SqlCommand theCmd = new SqlCommand(cmd, con);
+                theCmd.Parameters.AddWithValue("@from", loMinTicks);
+                theCmd.Parameters.AddWithValue("@to", upMinTicks);
                 SqlDataReader theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
                 {
@@ -207,10 +211,12 @@ public partial class UserDefinedFunctions
 
                 cmd = "";
                 cmd = "Select avg(cast(" + varNameX + " as float))  from " + tableName;
-                cmd = cmd + " where " + TimeFieldName + ">='" + minsA.Year.ToString() + "/" + minsA.Month.ToString() + "/" + minsA.Day.ToString() + " " + minsA.Hour.ToString() + ":" + minsA.Minute.ToString() + ":" + minsA.Second.ToString() + "." + minsA.Millisecond.ToString("000") + "' ";
-                cmd = cmd + " and " + TimeFieldName + "<='" + mins.Year.ToString() + "/" + mins.Month.ToString() + "/" + mins.Day.ToString() + " " + mins.Hour.ToString() + ":" + mins.Minute.ToString() + ":" + mins.Second.ToString() + "." + mins.Millisecond.ToString("000") + "' ";
+                cmd = cmd + " where " + TimeFieldName + ">=@from ";
+                cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 con.Open();
                 SqlCommand theCmd = new SqlCommand(cmd, con);
+                theCmd.Parameters.AddWithValue("@from", minsA);
+                theCmd.Parameters.AddWithValue("@to", mins);
                 SqlDataReader theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
                 {
@@ -226,9 +232,11 @@ public partial class UserDefinedFunctions
 
                 cmd = "";
                 cmd = "Select avg(cast(" + varNameY + " as float))  from " + tableName;
-                cmd = cmd + " where " + TimeFieldName + ">='" + minsA.Year.ToString() + "/" + minsA.Month.ToString() + "/" + minsA.Day.ToString() + " " + minsA.Hour.ToString() + ":" + minsA.Minute.ToString() + ":" + minsA.Second.ToString() + "." + minsA.Millisecond.ToString("000") + "' ";
-                cmd = cmd + " and " + TimeFieldName + "<='" + mins.Year.ToString() + "/" + mins.Month.ToString() + "/" + mins.Day.ToString() + " " + mins.Hour.ToString() + ":" + mins.Minute.ToString() + ":" + mins.Second.ToString() + "." + mins.Millisecond.ToString("000") + "' ";
+                cmd = cmd + " where " + TimeFieldName + ">=@from ";
+                cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 theCmd = new SqlCommand(cmd, con);
+                theCmd.Parameters.AddWithValue("@from", minsA);
+                theCmd.Parameters.AddWithValue("@to", mins);
                 theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
                 {
@@ -242,9 +250,11 @@ public partial class UserDefinedFunctions
                 theReader.Close();
 
                 cmd = "Select cast(" + varNameX + " as float),cast(" + varNameY + " as float) from " + tableName;
-                cmd = cmd + " where " + TimeFieldName + ">='" + minsA.Year.ToString() + "/" + minsA.Month.ToString() + "/" + minsA.Day.ToString() + " " + minsA.Hour.ToString() + ":" + minsA.Minute.ToString() + ":" + minsA.Second.ToString() + "." + minsA.Millisecond.ToString("000") + "' ";
-                cmd = cmd + " and " + TimeFieldName + "<='" + mins.Year.ToString() + "/" + mins.Month.ToString() + "/" + mins.Day.ToString() + " " + mins.Hour.ToString() + ":" + mins.Minute.ToString() + ":" + mins.Second.ToString() + "." + mins.Millisecond.ToString("000") + "' ";
+                cmd = cmd + " where " + TimeFieldName + ">=@from ";
+                cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 theCmd = new SqlCommand(cmd, con);
+                theCmd.Parameters.AddWithValue("@from", minsA);
+                theCmd.Parameters.AddWithValue("@to", mins);
                 theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
                 {

@@ -77,11 +77,13 @@ public partial class UserDefinedFunctions
                 String Sql;
                 Sql = "";
                 Sql = "Select avg(cast(" + varName + " as float))  from " + tableName;
-                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
-                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString("000") + "' ";
+                Sql = Sql + " where " + TimeFieldName + ">=@from ";
+                Sql = Sql + " and " + TimeFieldName + "<=@to ";
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);
+                queryGetClosestIndices.Parameters.AddWithValue("@from", TheEarliestTime);
+                queryGetClosestIndices.Parameters.AddWithValue("@to", TheCurrentTime);
                 SqlDataReader Record = queryGetClosestIndices.ExecuteReader();
                 if (Record.HasRows)
                 {
@@ -175,11 +177,13 @@ public partial class UserDefinedFunctions
                 String Sql;
                 Sql = "";
                 Sql = "Select stdevp(" + varName + ")  from " + tableName;
-                Sql = Sql + " where " + TimeFieldName + ">='" + TheLatestTime.Year.ToString() + "/" + TheLatestTime.Month.ToString() + "/" + TheLatestTime.Day.ToString() + " " + TheLatestTime.Hour.ToString() + ":" + TheLatestTime.Minute.ToString() + ":" + TheLatestTime.Second.ToString() + "." + TheLatestTime.Millisecond.ToString("000") + "' ";
-                Sql = Sql + " and " + TimeFieldName + "<='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
+                Sql = Sql + " where " + TimeFieldName + ">=@from ";
+                Sql = Sql + " and " + TimeFieldName + "<=@to ";
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);
+                queryGetClosestIndices.Parameters.AddWithValue("@from", TheLatestTime);
+                queryGetClosestIndices.Parameters.AddWithValue("@to", TheEarliestTime);
                 SqlDataReader Record = queryGetClosestIndices.ExecuteReader();
                 if (Record.HasRows)
                 {
@@ -228,11 +232,13 @@ public partial class UserDefinedFunctions
                 String Sql;
                 Sql = "";
                 Sql = "Select Min(cast(" + varName + " as float))  from " + tableName;
-                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
-                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString("000") + "' ";
+                Sql = Sql + " where " + TimeFieldName + ">=@from ";
+                Sql = Sql + " and " + TimeFieldName + "<=@to ";
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);
+                queryGetClosestIndices.Parameters.AddWithValue("@from", TheEarliestTime);
+                queryGetClosestIndices.Parameters.AddWithValue("@to", TheCurrentTime);
                 SqlDataReader Record = queryGetClosestIndices.ExecuteReader();
                 if (Record.HasRows)
                 {
@@ -454,11 +460,13 @@ public partial class UserDefinedFunctions
                 String Sql;
                 Sql = "";
                 Sql = "Select Stdev(" + varName + ")  from " + tableName;
-                Sql = Sql + " where " + TimeFieldName + ">='" + TheEarliestTime.Year.ToString() + "/" + TheEarliestTime.Month.ToString() + "/" + TheEarliestTime.Day.ToString() + " " + TheEarliestTime.Hour.ToString() + ":" + TheEarliestTime.Minute.ToString() + ":" + TheEarliestTime.Second.ToString() + "." + TheEarliestTime.Millisecond.ToString("000") + "' ";
-                Sql = Sql + " and " + TimeFieldName + "<='" + TheCurrentTime.Year.ToString() + "/" + TheCurrentTime.Month.ToString() + "/" + TheCurrentTime.Day.ToString() + " " + TheCurrentTime.Hour.ToString() + ":" + TheCurrentTime.Minute.ToString() + ":" + TheCurrentTime.Second.ToString() + "." + TheCurrentTime.Millisecond.ToString("000") + "' ";
+                Sql = Sql + " where " + TimeFieldName + ">=@from ";
+                Sql = Sql + " and " + TimeFieldName + "<=@to ";
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);
+                queryGetClosestIndices.Parameters.AddWithValue("@from", TheEarliestTime);
+                queryGetClosestIndices.Parameters.AddWithValue("@to", TheCurrentTime);
                 SqlDataReader Record = queryGetClosestIndices.ExecuteReader();
                 if (Record.HasRows)
                 {

@@ -1,6 +1,7 @@
 // Stand-in for SQL Server's context connection: hands the T-SQL that the functions send to SQLite.
-// It rewrites what SQLite reads otherwise (date-time literals, TOP, three-part names, ISNULL, +
-// between strings, DECLARE/SET batches) and adds the aggregates and catalog functions SQLite lacks.
+// It rewrites what SQLite reads otherwise (comparisons with date-time parameters, TOP, three-part
+// names, ISNULL, + between strings, DECLARE/SET batches) and adds the aggregates and catalog
+// functions SQLite lacks.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,9 +15,8 @@ namespace System.Data.SqlClient
     {
         private const string Identifier = @"\[(?:[^\]]|\]\])*\]";
 
-        // A column compared with a 'yyyy/M/d H:m:s.f' literal, compared as times.
-        private static readonly Regex TimeComparison = new Regex(
-            @"(" + Identifier + @"|\w+)\s*(<=|>=|<>|=|<|>)\s*'(\d{1,4})/(\d{1,2})/(\d{1,2}) (\d{1,2}):(\d{1,2}):(\d{1,2})(?:\.(\d+))?'");
+        // A column compared with a parameter; one whose value is a DateTime is compared as times.
+        private static readonly Regex TimeComparison = new Regex(@"(" + Identifier + @"|\w+)\s*(<=|>=|<>|=|<|>)\s*(@\w+)");
         private static readonly Regex Top = new Regex(@"\btop\s+(\d+)\s+", RegexOptions.IgnoreCase);
         private static readonly Regex ThreePartName = new Regex("(" + Identifier + @")\." + Identifier + @"\.(" + Identifier + ")");
         private static readonly Regex IsNull = new Regex(@"\bisnull\s*\(", RegexOptions.IgnoreCase);
@@ -74,12 +74,9 @@ namespace System.Data.SqlClient
         private static SqliteCommand Command(SqliteConnection connection, string text, Dictionary<string, object> values)
         {
             SqliteCommand command = connection.CreateCommand();
-            text = TimeComparison.Replace(text, match =>
-            {
-                string name = "@time" + command.Parameters.Count;
-                command.Parameters.AddWithValue(name, TimeText(match));
-                return "julianday(" + match.Groups[1].Value + ") " + match.Groups[2].Value + " julianday(" + name + ")";
-            });
+            text = TimeComparison.Replace(text, match => values.TryGetValue(match.Groups[3].Value, out object value) && value is DateTime
+                ? "julianday(" + match.Groups[1].Value + ") " + match.Groups[2].Value + " julianday(" + match.Groups[3].Value + ")"
+                : match.Value);
             text = LimitForTop(text);
             text = ThreePartName.Replace(text, "$1.$2");
             text = IsNull.Replace(text, "ifnull(");
@@ -90,22 +87,6 @@ namespace System.Data.SqlClient
             }
             command.CommandText = text;
             return command;
-        }
-
-        // The part after the dot is a fraction of a second, as SQL Server reads it: .5 is 500 ms.
-        private static string TimeText(Match match)
-        {
-            int[] parts = new int[6];
-            for (int i = 0; i < 6; i++)
-            {
-                parts[i] = int.Parse(match.Groups[i + 3].Value, CultureInfo.InvariantCulture);
-            }
-            DateTime time = new DateTime(parts[0], parts[1], parts[2], parts[3], parts[4], parts[5]);
-            if (match.Groups[9].Success)
-            {
-                time = time.AddTicks((long)(double.Parse("0." + match.Groups[9].Value, CultureInfo.InvariantCulture) * TimeSpan.TicksPerSecond));
-            }
-            return time.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         // "select top N ... order by ..." becomes "select ... order by ... limit N", the limit
