@@ -689,7 +689,7 @@ public partial class UserDefinedFunctions
 
     /// <summary>
     /// Returns the population variance over [theTime − fromMinutesAgo, theTime − toMinutesAgo]. The
-    /// names are swapped: endTime is the lower bound and startTime the upper. fromMinutesAgo must
+    /// startTime is the lower bound and endTime the upper. fromMinutesAgo must
     /// be ≥ toMinutesAgo. For example, 60 and 10 cover from one hour ago to ten minutes ago.
     /// </summary>
     [SqlFunction(DataAccess = DataAccessKind.Read)]
@@ -713,8 +713,8 @@ public partial class UserDefinedFunctions
 
         var startTime = new System.DateTime();
         var endTime = new System.DateTime();
-        startTime = myTime.AddMinutes(0 - toMinutesAgo);
-        endTime = myTime.AddMinutes(0 - fromMinutesAgo);
+        endTime = myTime.AddMinutes(0 - toMinutesAgo);
+        startTime = myTime.AddMinutes(0 - fromMinutesAgo);
 
 
         string SQLsimple;
@@ -737,8 +737,8 @@ public partial class UserDefinedFunctions
 
 
                 SqlCommand cmd = new SqlCommand(SQLsimple, conn);
-                cmd.Parameters.AddWithValue("@from", endTime);
-                cmd.Parameters.AddWithValue("@to", startTime);
+                cmd.Parameters.AddWithValue("@from", startTime);
+                cmd.Parameters.AddWithValue("@to", endTime);
                 SqlDataReader sqlReader = cmd.ExecuteReader();
 
                 if (sqlReader.HasRows)

@@ -165,8 +165,8 @@ public partial class UserDefinedFunctions
         DateTime TheCurrentTime = new DateTime(theTime.Ticks);
         DateTime TheEarliestTime;
         DateTime TheLatestTime;
-        TheEarliestTime = TheCurrentTime.AddMinutes(0 - toMinutesAgo);
-        TheLatestTime = TheCurrentTime.AddMinutes(0 - fromMinutesAgo);
+        TheLatestTime = TheCurrentTime.AddMinutes(0 - toMinutesAgo);
+        TheEarliestTime = TheCurrentTime.AddMinutes(0 - fromMinutesAgo);
 
 
         try
@@ -182,8 +182,8 @@ public partial class UserDefinedFunctions
 
                 conn.Open();
                 SqlCommand queryGetClosestIndices = new SqlCommand(Sql, conn);
-                queryGetClosestIndices.Parameters.AddWithValue("@from", TheLatestTime);
-                queryGetClosestIndices.Parameters.AddWithValue("@to", TheEarliestTime);
+                queryGetClosestIndices.Parameters.AddWithValue("@from", TheEarliestTime);
+                queryGetClosestIndices.Parameters.AddWithValue("@to", TheLatestTime);
                 SqlDataReader Record = queryGetClosestIndices.ExecuteReader();
                 if (Record.HasRows)
                 {
