@@ -128,11 +128,11 @@ public partial class UserDefinedFunctions
         DateTime FromTime = new DateTime();
         FromTime = currTime.AddMinutes(-N);
         SqlDouble a = 0; SqlDouble b = 0;
-        SqlDouble SVal = 0;
-        SqlDouble SSTime = 0;
-        SqlDouble SSVal = 0;
-        SqlDouble SSx = 0;
-        SqlDouble SSy = 0;
+        SqlDouble sumXY = 0;
+        SqlDouble sumSquareX = 0;
+        SqlDouble sumX = 0;
+        SqlDouble sumY = 0;
+        SqlDouble sumXSumY = 0;
         Int32 NCounter = 0;
         try
         {
@@ -158,25 +158,25 @@ public partial class UserDefinedFunctions
                         // Column 0 is x and column 1 is y; these four sums are all the slope and
                         // intercept need, so the rows are read in one pass. A NULL in either
                         // column makes GetDouble throw, and the call returns NULL.
-                        SVal = SVal + (SqlDouble)(reader.GetDouble(0) * reader.GetDouble(1));
-                        SSTime = SSTime + (SqlDouble)(reader.GetDouble(0) * reader.GetDouble(0));
-                        SSVal = SSVal + (SqlDouble)reader.GetDouble(0);
-                        SSx = SSx + (SqlDouble)reader.GetDouble(1);
+                        sumXY = sumXY + reader.GetDouble(0) * reader.GetDouble(1);
+                        sumSquareX = sumSquareX + reader.GetDouble(0) * reader.GetDouble(0);
+                        sumX = sumX + reader.GetDouble(0);
+                        sumY = sumY + reader.GetDouble(1);
                     }
                     // Holds Sx*Sy, the product of the x sum and the y sum, used in the slope
                     // numerator.
-                    SSy = SSVal * SSx;//sum values*sum times
+                    sumXSumY = sumX * sumY;
                     if (NCounter > 0)
                     {
                         // Least-squares slope: (n*Sxy - Sx*Sy) / (n*Sxx - Sx*Sx), with column 0 as
                         // x and column 1 as y. Example: points (1,2),(2,4),(3,6) give (3*28 -
                         // 6*12)/(3*14 - 36) = 12/6 = 2. If every x is equal the denominator is
                         // zero and the SqlDouble division throws, so the catch returns NULL.
-                        a = (NCounter * SVal - SSy) / (NCounter * SSTime - (SqlDouble)(SSVal * SSVal));
+                        a = (NCounter * sumXY - sumXSumY) / (NCounter * sumSquareX - sumX * sumX);
                     }
                     // Intercept is (Sy - a*Sx)/n; for the example above (12 - 2*6)/3 = 0, so a
                     // call with xVal 5 returns 10.
-                    b = (SSx - a * SSVal) / (SqlDouble)NCounter;
+                    b = (sumY - a * sumX) / NCounter;
 
                     return b + a * xVal;
                 }                
@@ -388,11 +388,11 @@ public partial class UserDefinedFunctions
         ToTime = currTime.AddMinutes(-toMinutesAgo);
         FromTime = currTime.AddMinutes(-fromMinutesAgo);
         SqlDouble a = 0; SqlDouble b = 0;
-        SqlDouble SVal = 0;
-        SqlDouble SSTime = 0;
-        SqlDouble SSVal = 0;
-        SqlDouble SSx = 0;
-        SqlDouble SSy = 0;
+        SqlDouble sumXY = 0;
+        SqlDouble sumSquareX = 0;
+        SqlDouble sumX = 0;
+        SqlDouble sumY = 0;
+        SqlDouble sumXSumY = 0;
         Int32 NCounter = 0;
         try
         {
@@ -413,17 +413,17 @@ public partial class UserDefinedFunctions
                     while (reader.Read())
                     {
                         NCounter = NCounter + 1;
-                        SVal = SVal + (SqlDouble)(reader.GetDouble(0) * reader.GetDouble(1));
-                        SSTime = SSTime + (SqlDouble)(reader.GetDouble(0) * reader.GetDouble(0));
-                        SSVal = SSVal + (SqlDouble)reader.GetDouble(0);
-                        SSx = SSx + (SqlDouble)reader.GetDouble(1);
+                        sumXY = sumXY + reader.GetDouble(0) * reader.GetDouble(1);
+                        sumSquareX = sumSquareX + reader.GetDouble(0) * reader.GetDouble(0);
+                        sumX = sumX + reader.GetDouble(0);
+                        sumY = sumY + reader.GetDouble(1);
                     }
-                    SSy = SSVal * SSx;//sum values*sum times
+                    sumXSumY = sumX * sumY;
                     if (NCounter > 0)
                     {
-                        a = (NCounter * SVal - SSy) / (NCounter * SSTime - (SqlDouble)(SSVal * SSVal));
+                        a = (NCounter * sumXY - sumXSumY) / (NCounter * sumSquareX - sumX * sumX);
                     }
-                    b = (SSx - a * SSVal) / (SqlDouble)NCounter;
+                    b = (sumY - a * sumX) / NCounter;
 
                     return b + a * xVal;
                 }                
@@ -449,11 +449,11 @@ public partial class UserDefinedFunctions
             throw new System.ArgumentException(answer);
         }
         SqlDouble a = 0; SqlDouble b = 0;
-        SqlDouble SVal = 0;
-        SqlDouble SSTime = 0;
-        SqlDouble SSVal = 0;
-        SqlDouble SSx = 0;
-        SqlDouble SSy = 0;
+        SqlDouble sumXY = 0;
+        SqlDouble sumSquareX = 0;
+        SqlDouble sumX = 0;
+        SqlDouble sumY = 0;
+        SqlDouble sumXSumY = 0;
         Int32 NCounter = 0;
         try
         {
@@ -474,17 +474,17 @@ public partial class UserDefinedFunctions
                     while (reader.Read())
                     {
                         NCounter = NCounter + 1;
-                        SVal = SVal + (SqlDouble)(reader.GetDouble(0) * reader.GetDouble(1));
-                        SSTime = SSTime + (SqlDouble)(reader.GetDouble(0) * reader.GetDouble(0));
-                        SSVal = SSVal + (SqlDouble)reader.GetDouble(0);
-                        SSx = SSx + (SqlDouble)reader.GetDouble(1);
+                        sumXY = sumXY + reader.GetDouble(0) * reader.GetDouble(1);
+                        sumSquareX = sumSquareX + reader.GetDouble(0) * reader.GetDouble(0);
+                        sumX = sumX + reader.GetDouble(0);
+                        sumY = sumY + reader.GetDouble(1);
                     }
-                    SSy = SSVal * SSx;//sum values*sum times
+                    sumXSumY = sumX * sumY;
                     if (NCounter > 0)
                     {
-                        a = (NCounter * SVal - SSy) / (NCounter * SSTime - (SqlDouble)(SSVal * SSVal));
+                        a = (NCounter * sumXY - sumXSumY) / (NCounter * sumSquareX - sumX * sumX);
                     }
-                    b = (SSx - a * SSVal) / (SqlDouble)NCounter;
+                    b = (sumY - a * sumX) / NCounter;
 
                     return b + a * xVal;
                 }                
