@@ -307,11 +307,11 @@ public partial class UserDefinedFunctions
             throw new System.ArgumentException(errMsg);
         }
         SqlDouble _ret = 0.0; //slope
-        SqlDouble tmpA = 0.0; //temorary variable
-        SqlDouble tmpB = 0.0; //temorary variable
-        SqlDouble sigmaNumber = 0.0; //temorary variable
-        SqlDouble sigmaAve = 0.0; //temorary variable
-        SqlDouble sigmaXY = 0.0; //temorary variable
+        SqlDouble sumPositionSumY = 0.0;
+        SqlDouble sumY = 0.0;
+        SqlDouble sumSquarePosition = 0.0;
+        SqlDouble sumPosition = 0.0;
+        SqlDouble sumPositionY = 0.0;
         int counter = 0;
         DateTime theTime1 = new DateTime(theTime.Ticks);
         DateTime totime = new DateTime();
@@ -343,14 +343,14 @@ public partial class UserDefinedFunctions
                     while (reader.Read() == true)
                     {
                         counter += 1;
-                        sigmaXY += counter * reader.GetDouble(0);
-                        sigmaNumber += counter * counter;
-                        sigmaAve += counter;
-                        tmpB += reader.GetDouble(0);
+                        sumPositionY += counter * reader.GetDouble(0);
+                        sumSquarePosition += counter * counter;
+                        sumPosition += counter;
+                        sumY += reader.GetDouble(0);
                     }
-                    tmpA = (sigmaAve) * (tmpB);
+                    sumPositionSumY = sumPosition * sumY;
                     if (counter > 0)
-                        _ret = ((counter * sigmaXY) - tmpA) / ((counter * sigmaNumber) - (sigmaAve * sigmaAve));
+                        _ret = ((counter * sumPositionY) - sumPositionSumY) / ((counter * sumSquarePosition) - (sumPosition * sumPosition));
                 }
                 else
                 {

@@ -109,11 +109,11 @@ public partial class UserDefinedFunctions
 
         SqlDouble retVal = 0;
 
-        SqlDouble a = 0;
-        SqlDouble c = 0;
-        SqlDouble d = 0;
-        SqlDouble e = 0;
-        SqlDouble f = 0;
+        SqlDouble sumPositionY = 0;
+        SqlDouble sumY = 0;
+        SqlDouble sumPositionSumY = 0;
+        SqlDouble sumSquarePosition = 0;
+        SqlDouble sumPosition = 0;
         int ctr = 0;
    
         var myTime = new System.DateTime(theTime.Ticks);
@@ -155,26 +155,25 @@ public partial class UserDefinedFunctions
                     while (sqlReader.Read())
                     {
 
-                        // ctr is the position of this row, and a, e, f and c accumulate Σ(i·y),
-                        // Σi², Σi and Σy.
+                        // ctr is the position of this row.
                         ctr = ctr + 1;
 
-                        a = a + ctr * sqlReader.GetDouble(0);
+                        sumPositionY = sumPositionY + ctr * sqlReader.GetDouble(0);
                         
-                        e = e + ctr * ctr;
-                        f = f + ctr;
-                        c = c + sqlReader.GetDouble(0);
+                        sumSquarePosition = sumSquarePosition + ctr * ctr;
+                        sumPosition = sumPosition + ctr;
+                        sumY = sumY + sqlReader.GetDouble(0);
 
                     }
 
-                    d = f * c;
+                    sumPositionSumY = sumPosition * sumY;
 
                     if (ctr > 0)
                     {
                         // With a single row the denominator is 1·1 − 1 = 0. A SqlDouble division
                         // by zero throws, so the catch returns SQL NULL. Any NULL value in the
                         // column also throws in GetDouble.
-                        retVal = (ctr * a - d) / (ctr * e - f * f);
+                        retVal = (ctr * sumPositionY - sumPositionSumY) / (ctr * sumSquarePosition - sumPosition * sumPosition);
 
                     }
 
@@ -435,8 +434,7 @@ public partial class UserDefinedFunctions
 
     /// <summary>
     /// This is the same positional slope as SlopVarLastMin, over ids in [Id − fromN, Id − toN].
-    /// Here d holds Σi², e holds Σi and f holds Σi·Σy. The rows are ordered by id, so position
-    /// follows id.
+    /// The rows are ordered by id, so position follows id.
     /// </summary>
     [SqlFunction(DataAccess = DataAccessKind.Read)]
     public static SqlDouble SlopVarLagN(string tableName,string varName, int fromN, int toN, string IdFieldName, SqlDouble Id)
@@ -454,12 +452,12 @@ public partial class UserDefinedFunctions
 
         SqlDouble retVal = 0;
 
-        SqlDouble a = 0;
-        SqlDouble c = 0;
+        SqlDouble sumPositionY = 0;
+        SqlDouble sumY = 0;
 
-        SqlDouble d = 0;
-        SqlDouble e = 0;
-        SqlDouble f = 0;
+        SqlDouble sumSquarePosition = 0;
+        SqlDouble sumPosition = 0;
+        SqlDouble sumPositionSumY = 0;
         int ctr = 0;
 
 
@@ -494,19 +492,19 @@ public partial class UserDefinedFunctions
                     {
                         ctr = ctr + 1;
 
-                        a = a + ctr * sqlReader.GetDouble(0);
+                        sumPositionY = sumPositionY + ctr * sqlReader.GetDouble(0);
                       
-                        d = d + ctr * ctr;
-                        e = e + ctr;
-                        c = c + sqlReader.GetDouble(0);
+                        sumSquarePosition = sumSquarePosition + ctr * ctr;
+                        sumPosition = sumPosition + ctr;
+                        sumY = sumY + sqlReader.GetDouble(0);
 
                     }
 
-                    f = e * c;
+                    sumPositionSumY = sumPosition * sumY;
 
                     if (ctr > 0)
                     {
-                        retVal = (ctr * a - f) / (ctr * d - e * e);
+                        retVal = (ctr * sumPositionY - sumPositionSumY) / (ctr * sumSquarePosition - sumPosition * sumPosition);
 
                     }
 
@@ -853,11 +851,11 @@ public partial class UserDefinedFunctions
 
         SqlDouble retVal = 0;
 
-        SqlDouble a = 0;
-        SqlDouble c = 0;
-        SqlDouble d = 0;
-        SqlDouble e = 0;
-        SqlDouble f = 0;
+        SqlDouble sumPositionY = 0;
+        SqlDouble sumY = 0;
+        SqlDouble sumSquarePosition = 0;
+        SqlDouble sumPosition = 0;
+        SqlDouble sumPositionSumY = 0;
         int ctr = 0;
 
 
@@ -894,19 +892,19 @@ public partial class UserDefinedFunctions
 
                         ctr = ctr + 1;
 
-                        a = a + ctr * sqlReader.GetDouble(0);
+                        sumPositionY = sumPositionY + ctr * sqlReader.GetDouble(0);
                         
-                        d = d + ctr * ctr;
-                        e = e + ctr;
-                        c = c + sqlReader.GetDouble(0);
+                        sumSquarePosition = sumSquarePosition + ctr * ctr;
+                        sumPosition = sumPosition + ctr;
+                        sumY = sumY + sqlReader.GetDouble(0);
 
                     }
 
-                    f = e * c;
+                    sumPositionSumY = sumPosition * sumY;
 
                     if (ctr > 0)
                     {
-                        retVal = (ctr * a - f) / (ctr * d - e * e);
+                        retVal = (ctr * sumPositionY - sumPositionSumY) / (ctr * sumSquarePosition - sumPosition * sumPosition);
 
                     }
 
