@@ -427,7 +427,7 @@ public partial class UserDefinedFunctions
             throw new ArgumentException(errStr);
         }
 
-        SqlDouble corr=0.0;
+        SqlDouble cov=0.0;
         SqlDouble xmean=0.0;
         SqlDouble ymean=0.0;
         SqlInt32 Counter=0;
@@ -498,7 +498,7 @@ public partial class UserDefinedFunctions
                 while (reader.Read())
                 {
                     Counter=Counter+1;
-                    corr=corr+( ((SqlDouble)reader.GetDouble(0))-xmean )*( ((SqlDouble)reader.GetDouble(1))-ymean );
+                    cov=cov+(reader.GetDouble(0)-xmean)*(reader.GetDouble(1)-ymean);
                 }
             }
             else
@@ -508,10 +508,10 @@ public partial class UserDefinedFunctions
             
             // Dividing by the row count gives the covariance. With 5 rows and a product sum of 10,
             // the result is 2.
-            corr=corr/(SqlDouble)Counter;
+            cov=cov/Counter;
         }
 
-    return corr;
+    return cov;
     }
     catch (Exception e)
     {
