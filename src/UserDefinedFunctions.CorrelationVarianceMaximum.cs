@@ -3,7 +3,6 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
-using System.Security.Cryptography;
 
 public partial class UserDefinedFunctions
 {

@@ -499,7 +499,6 @@ public partial class UserDefinedFunctions
                         reader.Read();
                         if (reader.GetValue(0) != null)
                         {
-                            errMsg = reader.GetValue(0).GetType().ToString();
                             _ret = (int)reader.GetValue(0);
                         }
                         else

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using Microsoft.SqlServer.Server;
 using System.Data.SqlTypes;
-using System.Net.Sockets;
 using System.Data.SqlClient;
 
 public partial class UserDefinedFunctions
