@@ -136,10 +136,10 @@ public partial class UserDefinedFunctions
         SqlDouble result=0;
         SqlInt32 countR = 0;
         // This is a tick copy of theTime. The DateTimeKind becomes Unspecified.
-        DateTime theTime2 = new DateTime(theTime.Ticks); //Копіюємо
-        DateTime theTime1 = new DateTime();
+        DateTime toTime = new DateTime(theTime.Ticks); //Копіюємо
+        DateTime fromTime = new DateTime();
         // The window starts N minutes before theTime and includes both ends.
-        theTime1 = theTime2.AddMinutes(0 - N);
+        fromTime = toTime.AddMinutes(0 - N);
         tableName = QuoteName(tableName);
         varNameX = QuoteName(varNameX);
         varNameY = QuoteName(varNameY);
@@ -157,8 +157,8 @@ public partial class UserDefinedFunctions
             query += " and " + TimeFieldName + "<=@to ";
 
 			SqlCommand cmd = new SqlCommand(query, conn);
-            cmd.Parameters.AddWithValue("@from", theTime1);
-            cmd.Parameters.AddWithValue("@to", theTime2);
+            cmd.Parameters.AddWithValue("@from", fromTime);
+            cmd.Parameters.AddWithValue("@to", toTime);
             conn.Open();
             SqlDataReader reader = cmd.ExecuteReader();
             if (reader.HasRows)
@@ -179,8 +179,8 @@ public partial class UserDefinedFunctions
             query += " where " + TimeFieldName + ">=@from ";
             query += " and " + TimeFieldName + "<=@to ";
 			cmd = new SqlCommand(query, conn);
-            cmd.Parameters.AddWithValue("@from", theTime1);
-            cmd.Parameters.AddWithValue("@to", theTime2);
+            cmd.Parameters.AddWithValue("@from", fromTime);
+            cmd.Parameters.AddWithValue("@to", toTime);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
             {
@@ -198,8 +198,8 @@ public partial class UserDefinedFunctions
             query += " where " + TimeFieldName + ">=@from ";
             query += " and " + TimeFieldName + "<=@to ";
              cmd = new SqlCommand(query, conn);
-            cmd.Parameters.AddWithValue("@from", theTime1);
-            cmd.Parameters.AddWithValue("@to", theTime2);
+            cmd.Parameters.AddWithValue("@from", fromTime);
+            cmd.Parameters.AddWithValue("@to", toTime);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
             {
@@ -218,8 +218,8 @@ public partial class UserDefinedFunctions
             query += " where " + TimeFieldName + ">=@from ";
             query += " and " + TimeFieldName + "<=@to ";
              cmd = new SqlCommand(query, conn);
-            cmd.Parameters.AddWithValue("@from", theTime1);
-            cmd.Parameters.AddWithValue("@to", theTime2);
+            cmd.Parameters.AddWithValue("@from", fromTime);
+            cmd.Parameters.AddWithValue("@to", toTime);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
             {
@@ -238,8 +238,8 @@ public partial class UserDefinedFunctions
             query += " where " + TimeFieldName + ">=@from ";
             query += " and " + TimeFieldName + "<=@to ";
             cmd = new SqlCommand(query, conn);
-            cmd.Parameters.AddWithValue("@from", theTime1);
-            cmd.Parameters.AddWithValue("@to", theTime2);
+            cmd.Parameters.AddWithValue("@from", fromTime);
+            cmd.Parameters.AddWithValue("@to", toTime);
             reader = cmd.ExecuteReader();
             if (reader.HasRows)
             {

@@ -25,11 +25,11 @@ public partial class UserDefinedFunctions
         TimeFieldName = QuoteName(TimeFieldName);
 
         DateTime nowTicks = new DateTime(theTime.Ticks);
-        DateTime mins;
+        DateTime loMinTicks;
 
 
-        mins = new DateTime();
-        mins = nowTicks.AddMinutes(0 - N);
+        loMinTicks = new DateTime();
+        loMinTicks = nowTicks.AddMinutes(0 - N);
 
         string cmd;
         try
@@ -43,7 +43,7 @@ public partial class UserDefinedFunctions
                 cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 con.Open();
                 SqlCommand theCmd = new SqlCommand(cmd, con);
-                theCmd.Parameters.AddWithValue("@from", mins);
+                theCmd.Parameters.AddWithValue("@from", loMinTicks);
                 theCmd.Parameters.AddWithValue("@to", nowTicks);
                 SqlDataReader theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
@@ -194,12 +194,12 @@ public partial class UserDefinedFunctions
         TimeFieldName = QuoteName(TimeFieldName);
 
         DateTime nowTicks = new DateTime(theTime.Ticks);
-        DateTime mins;
-        DateTime minsA;
-        mins = new DateTime();
-        minsA = new DateTime();
-        mins = nowTicks.AddMinutes(0 - toMinutesAgo);
-        minsA = nowTicks.AddMinutes(0 - fromMinAgo);
+        DateTime upMinTicks;
+        DateTime loMinTicks;
+        upMinTicks = new DateTime();
+        loMinTicks = new DateTime();
+        upMinTicks = nowTicks.AddMinutes(0 - toMinutesAgo);
+        loMinTicks = nowTicks.AddMinutes(0 - fromMinAgo);
 
 
         string cmd;
@@ -214,8 +214,8 @@ public partial class UserDefinedFunctions
                 cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 con.Open();
                 SqlCommand theCmd = new SqlCommand(cmd, con);
-                theCmd.Parameters.AddWithValue("@from", minsA);
-                theCmd.Parameters.AddWithValue("@to", mins);
+                theCmd.Parameters.AddWithValue("@from", loMinTicks);
+                theCmd.Parameters.AddWithValue("@to", upMinTicks);
                 SqlDataReader theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
                 {
@@ -234,8 +234,8 @@ public partial class UserDefinedFunctions
                 cmd = cmd + " where " + TimeFieldName + ">=@from ";
                 cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 theCmd = new SqlCommand(cmd, con);
-                theCmd.Parameters.AddWithValue("@from", minsA);
-                theCmd.Parameters.AddWithValue("@to", mins);
+                theCmd.Parameters.AddWithValue("@from", loMinTicks);
+                theCmd.Parameters.AddWithValue("@to", upMinTicks);
                 theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
                 {
@@ -252,8 +252,8 @@ public partial class UserDefinedFunctions
                 cmd = cmd + " where " + TimeFieldName + ">=@from ";
                 cmd = cmd + " and " + TimeFieldName + "<=@to ";
                 theCmd = new SqlCommand(cmd, con);
-                theCmd.Parameters.AddWithValue("@from", minsA);
-                theCmd.Parameters.AddWithValue("@to", mins);
+                theCmd.Parameters.AddWithValue("@from", loMinTicks);
+                theCmd.Parameters.AddWithValue("@to", upMinTicks);
                 theReader = theCmd.ExecuteReader();
                 if (theReader.HasRows == true)
                 {
